@@ -17,7 +17,7 @@ namespace Brivaza
         private const int Payload = 1150;
         private const byte TProbe = 1, TProbeAck = 2, TData = 3, TAck = 4, TPing = 5;
 
-        private readonly Socket _udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        private readonly System.Net.Sockets.Socket _udp = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         private readonly byte[] _tagOut, _tagIn;
         private readonly object _lock = new object();
         private readonly List<IPEndPoint> _cands = new List<IPEndPoint>();

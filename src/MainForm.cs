@@ -75,7 +75,7 @@ namespace Brivaza
                 Theme.DrawMark(e.Graphics, new RectangleF(20f * scale, 16f * scale, 32f * scale, 32f * scale), false);
                 e.Graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
                 using (var f = Theme.Ui(15f, FontStyle.Bold)) using (var brush = new SolidBrush(Theme.Ink))
-                    e.Graphics.DrawString("FarLinQ", f, brush, 58f * scale, 17f * scale);
+                    e.Graphics.DrawString(Program.Brand, f, brush, 58f * scale, 17f * scale);
                 }
             };
 
