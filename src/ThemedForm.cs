@@ -12,5 +12,8 @@ namespace Brivaza
             Font = Theme.Ui(9.5f);
             Icon = Theme.AppIcon();
         }
+
+        /// <summary>The window's dots per inch, read from its Graphics: Mono's Control has no DeviceDpi.</summary>
+        protected new int DeviceDpi { get { using (var g = CreateGraphics()) return (int)g.DpiX; } }
     }
 }

@@ -15,6 +15,8 @@ namespace Brivaza
     /// <summary>Shows a remote computer and passes this computer's keyboard and mouse on to it.</summary>
     internal sealed class ViewerForm : Form
     {
+        // Mono's Control has no DeviceDpi; the window's Graphics knows the same number.
+        private new int DeviceDpi { get { using (var g = CreateGraphics()) return (int)g.DpiX; } }
         private readonly Settings _settings;
         private readonly string _deviceId;
         private string _password;                       // the first password that was asked for, for a quick connect

@@ -1,0 +1,22 @@
+#!/usr/bin/env bash
+# Installs what is missing, builds everything and runs the tests under Mono and Xvfb; ends with
+# "N passed, N failed".
+set -e
+top=$(cd "$(dirname "$0")" && pwd)
+bash "$top/build.sh"
+if [ -z "$DISPLAY" ]; then
+    export DISPLAY=:${BRIVAZA_TEST_DISPLAY:-78}
+    [ -e /tmp/.X11-unix/X${DISPLAY#:} ] || { Xvfb "$DISPLAY" -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1; }
+fi
+export ComSpec=/bin/sh MONO_IOMAP=all
+runner=$(ls -d ~/.nuget/packages/xunit.runner.console/*/tools/net48 | tail -n 1)
+set +e
+mono "$runner/xunit.console.exe" "$top/tests/bin/Debug/net48/Brivaza.Tests.dll" -xml "$top/tests/results.xml" -parallel none
+rc=$?
+set -e
+python3 - "$top/tests/results.xml" <<'PY'
+import sys, xml.etree.ElementTree as ET
+a = ET.parse(sys.argv[1]).getroot().find("assembly")
+print(f"{a.get('passed')} passed, {a.get('failed')} failed")
+PY
+exit $rc
