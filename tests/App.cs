@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -25,6 +26,26 @@ namespace Brivaza.Tests
             psi.EnvironmentVariables["BRIVAZA_NO_LINK_HANDLER"] = "1";
             return Process.Start(psi);
         }
+
+        /// <summary>A host without a window (--headless) on the server; gives its status.json once it is online (id, password).</summary>
+        public static Dictionary<string, object> StartHost(ServerFixture server, string dir, out Process process, params string[] more)
+        {
+            process = Start(new[] { "--server", server.Url, "--data-dir", dir, "--headless" }.Concat(more).ToArray());
+            Dictionary<string, object> status = null;
+            var file = Path.Combine(dir, "status.json");
+            if (!WaitFor(() => (status = Json.Parse(File.ReadAllText(file))) != null && Json.Bool(status, "online"))) throw new TimeoutException("the host did not go online");
+            return status;
+        }
+
+        /// <summary>Waits up to the given seconds for a condition, checking every quarter second.</summary>
+        public static bool WaitFor(Func<bool> ok, int seconds = 30)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until) { try { if (ok()) return true; } catch { } System.Threading.Thread.Sleep(250); }
+            return false;
+        }
+
+        public static string ReadLog(string dir) { try { using (var f = new FileStream(Path.Combine(dir, "brivaza.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) using (var r = new StreamReader(f)) return r.ReadToEnd(); } catch (IOException) { return ""; } }
 
         /// <summary>Runs to the end and gives the exit code.</summary>
         public static int Run(params string[] args)
