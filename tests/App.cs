@@ -10,7 +10,7 @@ namespace Brivaza.Tests
     static class App
     {
         public static readonly string Top = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
-        public static readonly string Exe = Path.Combine(Top, "src", "bin", "Debug", "net48", "Brivaza.exe");
+        public static readonly string Exe = Environment.GetEnvironmentVariable("BRIVAZA_EXE") ?? Path.Combine(Top, "src", "bin", "Debug", "net48", "Brivaza.exe");
 
         public static string NewDir()
         {
