@@ -412,7 +412,8 @@ namespace Brivaza
 
         bool Open(int fps, int kbps)
         {
-            MFStartup(0x00020070, 0);
+            // Without Media Foundation the encoder's class cannot be made (and Mono aborts trying).
+            if (!Check(MFStartup(0x00020070, 0), "MFStartup")) return false;
             if (_mft == null)
                 _mft = (IMFTransform)Activator.CreateInstance(
                     Type.GetTypeFromCLSID(EncoderClass, true));

@@ -13,6 +13,7 @@ namespace Brivaza
         public readonly ServerLink Link;
         public string RandomPassword { get; private set; }
         readonly bool _machine;
+        public bool Machine => _machine;   // the service's settings, not a person's: Settings.Save takes it
         byte[] _randomPw;
         readonly List<HostSession> _sessions = new List<HostSession>();
         public Func<HostSession, int, Task<bool>> AskPermission;   // asks the person at the host to approve a connection

@@ -1,10 +1,29 @@
 using System;
+using System.Collections.Concurrent;
+using System.Threading;
 
-// A shell until its issue lands: only the members callers use.
 namespace Brivaza
 {
+    /// <summary>Runs injected input one after the other on one thread, the thread that follows the input desktop.</summary>
     static class InputQueue
     {
-        public static void Post(Action a) { throw new NotImplementedException("issue 5: input"); }
+        static readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
+
+        static InputQueue()
+        {
+            new Thread(Run) { IsBackground = true, Name = "input" }.Start();
+        }
+
+        public static void Post(Action a) { Queue.Add(a); }
+
+        static void Run()
+        {
+            foreach (var a in Queue.GetConsumingEnumerable())
+            {
+                DesktopSwitcher.Follow();
+                try { a(); }
+                catch (Exception e) { Log.Error("input", e); }
+            }
+        }
     }
 }

@@ -37,7 +37,7 @@ namespace Brivaza
 
         public static string ExePath
         {
-            get { return Process.GetCurrentProcess().MainModule.FileName; }
+            get { return System.Reflection.Assembly.GetEntryAssembly().Location; }
         }
 
         // Remove whatever an earlier swap left behind.

@@ -928,7 +928,10 @@ namespace Brivaza
                         i += 4;
                         using (var ms = new MemoryStream(m, i, len, false))
                         using (var img = Image.FromStream(ms, false, false))
+                        {
+                            g.SetClip(new Rectangle(x, y, rw, rh));      // Mono's SourceCopy clears everything outside an unclipped draw
                             g.DrawImage(img, new Rectangle(x, y, rw, rh));
+                        }
                         i += len;
                         var rectSeen = new Rectangle(x, y, rw, rh);
                         dirty = dirty.IsEmpty ? rectSeen : Rectangle.Union(dirty, rectSeen);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace Brivaza.Tests
 {
@@ -19,13 +20,27 @@ namespace Brivaza.Tests
             return d;
         }
 
-        public static Process Start(params string[] args)
+        public static Process Start(params string[] args) { return Start(null, args); }
+
+        /// <summary>Starts with these environment variables added; what it prints on stderr is kept for Stderr.</summary>
+        public static Process Start(IDictionary<string, string> env, params string[] args)
         {
             var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
             psi.EnvironmentVariables["BRIVAZA_NO_LINK_HANDLER"] = "1";
-            return Process.Start(psi);
+            if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
+            var p = new Process { StartInfo = psi };
+            var err = new StringBuilder();
+            p.ErrorDataReceived += (s, e) => { lock (err) err.AppendLine(e.Data); };
+            p.OutputDataReceived += (s, e) => { };
+            p.Start();
+            p.BeginErrorReadLine(); p.BeginOutputReadLine();
+            lock (_stderr) _stderr[p] = err;
+            return p;
         }
+        static readonly Dictionary<Process, StringBuilder> _stderr = new Dictionary<Process, StringBuilder>();
+
+        public static string Stderr(Process p) { StringBuilder sb; lock (_stderr) sb = _stderr[p]; lock (sb) return sb.ToString(); }
 
         /// <summary>A host without a window (--headless) on the server; gives its status.json once it is online (id, password).</summary>
         public static Dictionary<string, object> StartHost(ServerFixture server, string dir, out Process process, params string[] more)
@@ -52,8 +67,6 @@ namespace Brivaza.Tests
         {
             using (var p = Start(args))
             {
-                p.StandardError.ReadToEndAsync();
-                p.StandardOutput.ReadToEnd();
                 if (!p.WaitForExit(60000)) { p.Kill(); throw new TimeoutException("Brivaza did not end"); }
                 return p.ExitCode;
             }

@@ -1,5 +1,5 @@
 /* Stand-in for the Windows system libraries (user32, kernel32, advapi32, shell32, userenv,
-   winmm, wtsapi32, gdi32, d3d11, dxgi, mfplat) when Brivaza runs under Mono on Linux.
+   winmm, wtsapi32, gdi32, d3d11, dxgi, mfplat, sas) when Brivaza runs under Mono on Linux.
    Brivaza.exe.config maps each of those DLLs to this library. Each function has the Windows
    name Mono looks up (CharSet.Unicode finds NAMEW, the default charset NAMEA) and the x86_64
    calling convention Mono uses: IntPtr and handles are pointers, int, uint and bool are
@@ -132,6 +132,7 @@ API int GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
 
 API void *GetModuleHandleW(const WCHAR *name) { (void)name; return NULL; }
 API int CloseHandle(void *h) { (void)h; return 0; }
+API void *OpenProcess(uint32_t access, int inherit, uint32_t id) { (void)access; (void)inherit; (void)id; return NULL; }
 API void *GlobalLock(void *h) { (void)h; return NULL; }
 API int GlobalUnlock(void *h) { (void)h; return 0; }
 API size_t GlobalSize(void *h) { (void)h; return 0; }
@@ -215,6 +216,9 @@ API void mouse_event(uint32_t flags, int32_t dx, int32_t dy, int32_t data, uintp
 
 API int BlockInput(int block) { say("BlockInput(%d)", block); return 1; }
 
+/* No layout to look a key up in: 0, as Windows answers for a key it has no translation for. */
+API uint32_t MapVirtualKeyW(uint32_t code, uint32_t type) { (void)code; (void)type; return 0; }
+
 /* The hook is never called here, and the viewer goes on without one: NULL. */
 static void *hook(const char *name, int id, void *proc, void *module, uint32_t thread)
 {
@@ -232,6 +236,7 @@ API intptr_t CallNextHookEx(void *h, int code, intptr_t w, intptr_t l) { (void)h
 API int LockWorkStation(void) { say("LockWorkStation()"); return 1; }
 API int ExitWindowsEx(uint32_t flags, uint32_t reason) { say("ExitWindowsEx(0x%x, 0x%x)", flags, reason); return 1; }
 API int SetWindowDisplayAffinity(void *hwnd, uint32_t affinity) { say("SetWindowDisplayAffinity(0x%lx, 0x%x)", H(hwnd), affinity); return 1; }
+API int SetLayeredWindowAttributes(void *hwnd, uint32_t key, uint8_t alpha, uint32_t flags) { say("SetLayeredWindowAttributes(0x%lx, 0x%x, %u, 0x%x)", H(hwnd), key, alpha, flags); return 1; }
 
 /* pvParam is printed as the text it is for SPI_SETDESKWALLPAPER, else as its address. */
 API int SystemParametersInfoW(uint32_t action, uint32_t param, void *pv, uint32_t winIni)
@@ -295,6 +300,9 @@ API int EnumDisplaySettingsW(const WCHAR *device, uint32_t mode, DEVMODEW *dm) {
 
 API int GetCursorInfo(void *info) { (void)info; return 0; }
 
+/* There are no Windows windows here: the callback is never called. */
+API int EnumWindows(void *proc, intptr_t param) { (void)proc; (void)param; return 0; }
+
 typedef struct { int32_t fIcon; uint32_t xHotspot, yHotspot; void *hbmMask, *hbmColor; } ICONINFO;
 
 API int GetIconInfo(void *icon, ICONINFO *info) { (void)icon; memset(info, 0, sizeof *info); return 0; }
@@ -329,6 +337,25 @@ API int WTSEnumerateSessionsW(void *server, uint32_t reserved, uint32_t version,
     return 0;
 }
 
+API int WTSQuerySessionInformationW(void *server, uint32_t session, int infoClass, void **buffer, uint32_t *bytes)
+{
+    (void)server; (void)session; (void)infoClass;
+    *buffer = NULL;
+    *bytes = 0;
+    return 0;
+}
+
+API void WTSFreeMemory(void *memory) { (void)memory; }
+
+API int WTSConnectSessionW(uint32_t session, uint32_t target, const WCHAR *password, int wait)
+{
+    (void)password; /* never printed */
+    say("WTSConnectSessionW(%u, %u, ..., %d)", session, target, wait);
+    return 1;
+}
+
+API int WTSLogoffSession(void *server, uint32_t session, int wait) { say("WTSLogoffSession(0x%lx, %d, %d)", H(server), (int32_t)session, wait); return 1; }
+
 /* ---------- advapi32, userenv ---------- */
 
 typedef struct { void *hProcess, *hThread; uint32_t dwProcessId, dwThreadId; } PROCESS_INFORMATION;
@@ -354,6 +381,15 @@ API int CreateProcessAsUserW(void *token, const WCHAR *app, WCHAR *cmd, void *pa
     return 0;
 }
 
+API int OpenProcessToken(void *process, uint32_t access, void **token) { (void)process; (void)access; *token = NULL; return 0; }
+API int LookupPrivilegeValueW(const WCHAR *system, const WCHAR *name, int64_t *luid) { (void)system; (void)name; *luid = 0; return 0; }
+
+API int AdjustTokenPrivileges(void *token, int disableAll, void *state, uint32_t length, void *previous, uint32_t *needed)
+{
+    (void)state; (void)previous; (void)needed;
+    say("AdjustTokenPrivileges(0x%lx, %d, ..., %u)", H(token), disableAll, length);
+    return 1;
+}
 API int CreateEnvironmentBlock(void **env, void *token, int inherit) { (void)token; (void)inherit; *env = NULL; return 0; }
 API int DestroyEnvironmentBlock(void *env) { (void)env; return 0; }
 API int GetUserProfileDirectoryW(void *token, WCHAR *dir, int32_t *size) { (void)token; (void)dir; (void)size; return 0; }
@@ -373,10 +409,29 @@ API int32_t SHGetKnownFolderPath(const GUID *id, uint32_t flags, void *token, WC
 /* No drop has files; index 0xFFFFFFFF asks for the count, also 0. */
 API uint32_t DragQueryFileW(void *drop, uint32_t index, WCHAR *name, uint32_t size) { (void)drop; (void)index; (void)name; (void)size; return 0; }
 
+/* ---------- sas ---------- */
+
+API void SendSAS(int asUser) { say("SendSAS(%d)", asUser); }
+
 /* ---------- winmm ---------- */
 
 API uint32_t timeBeginPeriod(uint32_t ms) { say("timeBeginPeriod(%u)", ms); return 0; }
 API uint32_t timeEndPeriod(uint32_t ms) { say("timeEndPeriod(%u)", ms); return 0; }
+
+/* No sound device here: waveOutOpen answers MMSYSERR_NODRIVER, and the stand-in never hands
+   out a wave handle, so every call on one answers MMSYSERR_INVALHANDLE. */
+API uint32_t waveOutOpen(void **h, uint32_t device, const void *format, uintptr_t callback, uintptr_t instance, uint32_t flags)
+{
+    (void)device; (void)format; (void)callback; (void)instance; (void)flags;
+    *h = NULL;
+    return 6;
+}
+
+API uint32_t waveOutPrepareHeader(void *h, void *header, uint32_t size) { (void)h; (void)header; (void)size; return 5; }
+API uint32_t waveOutUnprepareHeader(void *h, void *header, uint32_t size) { (void)h; (void)header; (void)size; return 5; }
+API uint32_t waveOutWrite(void *h, void *header, uint32_t size) { (void)h; (void)header; (void)size; return 5; }
+API uint32_t waveOutReset(void *h) { (void)h; return 5; }
+API uint32_t waveOutClose(void *h) { (void)h; return 5; }
 
 /* ---------- dxgi, d3d11: no graphics adapter here ---------- */
 
