@@ -14,10 +14,11 @@ namespace Brivaza.Tests
         public Dictionary<string, object> Hello;
         byte[] _transcript;
 
-        public static Viewer Connect(ServerFixture server, string deviceId, string name = "tester")
+        /// <summary>To a device by its ID, or with a meeting code to the meeting's presenter.</summary>
+        public static Viewer Connect(ServerFixture server, string deviceId, string name = "tester", string meeting = null)
         {
             var v = new Viewer();
-            var info = server.Call("POST", "/api/connect", Json.Obj("deviceId", deviceId, "client", "desktop", "name", name));
+            var info = server.Call("POST", "/api/connect", Json.Obj("deviceId", deviceId, "meeting", meeting, "client", "desktop", "name", name));
             var sock = new Socket();
             v.Channel = new SecureChannel(sock);
             sock.Connect(server.Url.Replace("http://", "ws://") + "/ws/relay?sid=" + Uri.EscapeDataString(Json.Str(info, "sid")) + "&role=viewer&token=" + Uri.EscapeDataString(Json.Str(info, "token"))).Wait();

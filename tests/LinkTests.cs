@@ -1,0 +1,94 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace Brivaza.Tests
+{
+    [Collection("server")]
+    public class LinkTests
+    {
+        readonly ServerFixture _server;
+        public LinkTests(ServerFixture server) { _server = server; }
+
+        static string Id(string dir) => Json.Str(Json.Parse(File.ReadAllText(Path.Combine(dir, "status.json"))), "id");
+
+        [Fact]
+        public void TheIdStaysAcrossRestartsAndARefusedKeyGetsANewOne()
+        {
+            var dir = App.NewDir();
+            Process host;
+            var first = Json.Str(App.StartHost(_server, dir, out host), "id");
+            host.Kill(); host.WaitForExit();
+            Assert.Matches("^[0-9]{9}$", first);
+            App.StartHost(_server, dir, out host);
+            host.Kill(); host.WaitForExit();
+            Assert.Equal(first, Id(dir));
+
+            var file = Path.Combine(dir, "settings.json");
+            File.WriteAllText(file, File.ReadAllText(file).Replace(Json.Str(Json.Parse(File.ReadAllText(file)), "deviceKey"), "not-the-key"));
+            File.Delete(Path.Combine(dir, "status.json"));
+            App.StartHost(_server, dir, out host);
+            try { Assert.True(App.WaitFor(() => Id(dir) != null && Id(dir) != first)); }
+            finally { host.Kill(); }
+        }
+
+        [Fact]
+        public void AnEnrolledHostReportsAndAnswersTheConsole()
+        {
+            var org = _server.Call("POST", "/stand-in/org", Json.Obj("name", "Acme IT", "policy", Json.Obj(), "team", Json.Obj("name", "Acme IT", "text", "Call us", "requests", true)));
+            var dir = App.NewDir();
+            Process host;
+            var id = Json.Str(App.StartHost(_server, dir, out host, "--enroll", Json.Str(org, "enroll"), "--request-support", "My printer is broken"), "id");
+            try
+            {
+                Func<string, object[]> sent = what => (_server.Call("GET", "/stand-in/agents/" + id)[what] as object[]) ?? new object[0];
+                Assert.True(App.WaitFor(() => App.ReadLog(dir).Contains("support request #1 sent")));
+                Assert.Equal("My printer is broken", Json.Str(sent("requests").Cast<System.Collections.Generic.Dictionary<string, object>>().Single(), "text"));
+
+                _server.Call("POST", "/stand-in/agents/" + id + "/send", Json.Obj("t", "updates", "op", "list"));
+                Assert.True(App.WaitFor(() => sent("results").Any(r => Json.Str(r as System.Collections.Generic.Dictionary<string, object>, "t") == "updates-result")));
+                var result = sent("results").Cast<System.Collections.Generic.Dictionary<string, object>>().First(r => Json.Str(r, "t") == "updates-result");
+                Assert.StartsWith("Windows Update is not available", Json.Str(result, "error"));
+
+                // The first status report goes out a few seconds after the welcome names the org.
+                Assert.True(App.WaitFor(() => sent("status").Length > 0, 40));
+            }
+            finally { host.Kill(); }
+        }
+
+        [Fact]
+        public void AnUpdateIsSwappedInOnlyWhenItsHashMatches()
+        {
+            using (var server = new ServerFixture())
+            {
+                var bin = App.NewDir();
+                foreach (var f in Directory.GetFiles(Path.GetDirectoryName(App.Exe))) File.Copy(f, Path.Combine(bin, Path.GetFileName(f)));
+                var exe = Path.Combine(bin, "Brivaza.exe");
+                var update = File.ReadAllBytes(exe).Concat(new byte[] { 1, 2, 3 }).ToArray();
+                var wrong = new string('0', 64);
+                Upload(server, "0.41.0", update, wrong);
+                var dir = App.NewDir();
+                var p = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" --server " + server.Url + " --data-dir \"" + dir + "\" --headless --auto-update") { UseShellExecute = false });
+                try
+                {
+                    Assert.True(App.WaitFor(() => App.ReadLog(dir).Contains("update rejected: checksum does not match")));
+                    Upload(server, "0.41.0", update, null);
+                    var id = Id(dir);
+                    server.Call("POST", "/stand-in/agents/" + id + "/send", Json.Obj("t", "update-now"));
+                    Assert.True(App.WaitFor(() => App.ReadLog(dir).Contains("update 0.41.0 installed")));
+                    Assert.Equal(update, File.ReadAllBytes(exe));
+                    Assert.True(App.WaitFor(() => Json.Str(Json.Parse(File.ReadAllText(Path.Combine(dir, "status.json"))), "updatePending") == "0.41.0"));
+                }
+                finally { p.Kill(); }
+            }
+        }
+
+        static void Upload(ServerFixture server, string version, byte[] file, string sha256)
+        {
+            using (var wc = new System.Net.WebClient())
+                wc.UploadData(server.Url + "/stand-in/update?version=" + version + "&channel=stable" + (sha256 == null ? "" : "&sha256=" + sha256), file);
+        }
+    }
+}
