@@ -1022,7 +1022,8 @@ namespace Brivaza
             if (!_authenticated || !Can("session.clipboard")) return;
             try
             {
-                if (Clipboard.ContainsFileDropList() && _clipFiles != null && Can("session.files"))
+                // Mono says a file list is there for plain text too, then gives null for it.
+                if (Clipboard.ContainsFileDropList() && Clipboard.GetFileDropList() != null && _clipFiles != null && Can("session.files"))
                 {
                     var paths = Clipboard.GetFileDropList().Cast<string>().ToArray();
                     string key = string.Join("|", paths);

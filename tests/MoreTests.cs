@@ -110,7 +110,8 @@ namespace Brivaza.Tests
                 Assert.Null(Json.Str(r, "error"));
                 Assert.True(Called(host, "LockWorkStation()"));
                 Assert.Null(Json.Str(Ask(v, "power-r", "k", "power", "action", "logoff"), "error"));
-                Assert.True(Called(host, "ExitWindowsEx(0x10, 0x0)"));
+                // Run by SYSTEM (Mono says so for root) the person's session is ended instead of SYSTEM's logon.
+                Assert.True(App.WaitFor(() => App.Stderr(host).Contains("win32 stand-in: ExitWindowsEx(0x10, 0x0)") || App.Stderr(host).Contains("win32 stand-in: WTSLogoffSession(0x0, -1, 0)"), 10));
                 Assert.Null(Json.Str(Ask(v, "power-r", "k", "power", "action", "restart"), "error"));
                 Assert.True(Called(host, "ExitWindowsEx(0x12, 0x80000000)"));
             });
@@ -153,8 +154,7 @@ namespace Brivaza.Tests
         [Fact]
         public void DirectPathCandidatesAreAnsweredAndTheSessionGoesOnOverIt()
         {
-            int port = Json.Int(_server.Call("GET", "/stand-in/config"), "p2p", 0);
-            Assert.True(port > 0);
+            int port = new Uri(_server.Url).Port;             // the stand-in's reflector, which it offers by default
             Session((v, ok, host) =>
             {
                 Assert.Contains("p2p", Json.Strings(ok, "features"));

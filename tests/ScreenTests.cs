@@ -43,15 +43,17 @@ namespace Brivaza.Tests
         /// <summary>Frames until one passes the test, each acked as the viewer does; null when none came in time.</summary>
         static Frame WaitFrame(Viewer v, Func<Frame, bool> ok, int seconds = 40)
         {
-            Frame found = null;
-            v.Next(k => false, seconds, b =>
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until)
             {
-                if (b[0] != SecureChannel.TypeVideo || found != null) return;
-                var f = Parse(b);
+                var t = v.Channel.Receive();
+                if (!t.Wait(TimeSpan.FromSeconds(seconds)) || t.Result == null) return null;
+                if (t.Result[0] != SecureChannel.TypeVideo) continue;
+                var f = Parse(t.Result);
                 v.Channel.SendJson(Json.Obj("k", "ack", "seq", f.Seq));
-                if (ok(f)) found = f;
-            });
-            return found;
+                if (ok(f)) return f;
+            }
+            return null;
         }
 
         static Dictionary<string, object> StartAndAuth(ServerFixture server, string dir, out Process host, out Viewer v)
