@@ -64,8 +64,8 @@ namespace Brivaza
         {
             RECT r;
             GetWindowRect(window, out r);
-            SetArea(Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom));
             if (_dxgi != null) { _dxgi.Dispose(); _dxgi = null; }
+            Reset(Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom));
             _window = window;
             Method = "GDI (one window)";
         }

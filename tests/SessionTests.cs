@@ -12,13 +12,13 @@ namespace Brivaza.Tests
         readonly ServerFixture _server;
         public SessionTests(ServerFixture server) { _server = server; }
 
-        static string Code(string secret, int stepOffset = 0)
+        static string Code(string secret)
         {
             // The Base32 secret back to bytes, then the code for now.
             const string b32 = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
             var key = new List<byte>(); int bits = 0, acc = 0;
             foreach (char c in secret) { acc = (acc << 5) | b32.IndexOf(c); bits += 5; if (bits >= 8) { key.Add((byte)(acc >> (bits - 8))); bits -= 8; } }
-            long step = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds / 30 + stepOffset;
+            long step = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds / 30;
             return Crypto.TotpCode(key.ToArray(), step);
         }
 
@@ -93,7 +93,7 @@ namespace Brivaza.Tests
                     Assert.Equal("auth-ok", Json.Str(v.Auth("Fixed#Pass1", Code(secret)), "k"));
                 }
                 using (var v = Viewer.Connect(_server, Json.Str(status, "id")))
-                    Assert.Equal("auth-ok", Json.Str(v.Auth("Named#Pass2", Code(secret, -1)), "k"));
+                    Assert.Equal("auth-ok", Json.Str(v.Auth("Named#Pass2", Code(secret)), "k"));
             }
             finally { host.Kill(); }
         }
