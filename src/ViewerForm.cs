@@ -500,6 +500,7 @@ namespace Brivaza
                 if (_tunnelsForm != null && !_tunnelsForm.IsDisposed) _tunnelsForm.Dispose();
                 if (_toolsForm != null && !_toolsForm.IsDisposed) _toolsForm.Dispose();
                 if (_tunnelClient != null) { _tunnelClient.Dispose(); _tunnelClient = null; }
+                if (_revHost != null) { _revHost.Dispose(); _revHost = null; }     // it writes to this connection's channel
             });
         }
 

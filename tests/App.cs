@@ -52,6 +52,25 @@ namespace Brivaza.Tests
             return status;
         }
 
+        /// <summary>A headless host (configured with those arguments first) and a viewer that got in; auth-ok, the host and its folder go to the body.</summary>
+        public static void Session(ServerFixture server, Action<Viewer, Dictionary<string, object>, Process, string> body, params string[] config)
+        {
+            var dir = NewDir();
+            if (config.Length > 0) Xunit.Assert.Equal(0, Run(new[] { "--config", "--data-dir", dir }.Concat(config).ToArray()));
+            Process host;
+            var status = StartHost(server, dir, out host);
+            try
+            {
+                using (var v = Viewer.Connect(server, Json.Str(status, "id")))
+                {
+                    var ok = v.Auth(Json.Str(status, "password"));
+                    Xunit.Assert.Equal("auth-ok", Json.Str(ok, "k"));
+                    body(v, ok, host, dir);
+                }
+            }
+            finally { host.Kill(); }
+        }
+
         /// <summary>Waits up to the given seconds for a condition, checking every quarter second.</summary>
         public static bool WaitFor(Func<bool> ok, int seconds = 30)
         {

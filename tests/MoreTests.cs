@@ -16,24 +16,7 @@ namespace Brivaza.Tests
         readonly ServerFixture _server;
         public MoreTests(ServerFixture server) { _server = server; }
 
-        // A headless host (configured with those arguments first) and a viewer that got in; auth-ok goes to the body.
-        void Session(Action<Viewer, Dictionary<string, object>, Process> body, params string[] config)
-        {
-            var dir = App.NewDir();
-            if (config.Length > 0) Assert.Equal(0, App.Run(new[] { "--config", "--data-dir", dir }.Concat(config).ToArray()));
-            Process host;
-            var status = App.StartHost(_server, dir, out host);
-            try
-            {
-                using (var v = Viewer.Connect(_server, Json.Str(status, "id")))
-                {
-                    var ok = v.Auth(Json.Str(status, "password"));
-                    Assert.Equal("auth-ok", Json.Str(ok, "k"));
-                    body(v, ok, host);
-                }
-            }
-            finally { host.Kill(); }
-        }
+        void Session(Action<Viewer, Dictionary<string, object>, Process> body, params string[] config) => App.Session(_server, (v, ok, host, dir) => body(v, ok, host), config);
 
         static Dictionary<string, object> Ask(Viewer v, string answer, params object[] message)
         {
