@@ -59,6 +59,35 @@ namespace Brivaza.Tests
         }
 
         [Fact]
+        public void ASupportRequestFromItsWindowComesBackWithItsNumber()
+        {
+            var org = _server.Call("POST", "/stand-in/org", Json.Obj("name", "Helpdesk", "team", Json.Obj("name", "Helpdesk", "requests", true)));
+            typeof(Settings).GetProperty("Dir").SetValue(null, App.NewDir());
+            var s = Settings.Load(false);
+            s.Server = _server.Url; s.EnrollToken = Json.Str(org, "enroll");
+            var link = new ServerLink(s, false);
+            var actions = new RemoteActions(link, s);
+            link.Start();
+            try
+            {
+                Assert.True(App.WaitFor(() => actions.CanRequestSupport));
+                SupportRequestForm.ShowFor(link, actions, Theme.AppIcon(), actions.TeamName, actions.SupportText);
+                var form = System.Windows.Forms.Application.OpenForms.OfType<SupportRequestForm>().Single();
+                T Field<T>(string name) => (T)typeof(SupportRequestForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+                Field<System.Windows.Forms.TextBox>("_text").Text = "The printer jams";
+                Field<System.Windows.Forms.Button>("_send").PerformClick();
+                var note = Field<System.Windows.Forms.Label>("_note");
+                var until = DateTime.UtcNow.AddSeconds(20);
+                while (!note.Text.StartsWith("Request #") && DateTime.UtcNow < until) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+                Assert.StartsWith("Request #1 sent", note.Text);
+                var sent = (object[])_server.Call("GET", "/stand-in/agents/" + s.DeviceId)["requests"];
+                Assert.Equal("The printer jams", Json.Str((System.Collections.Generic.Dictionary<string, object>)sent.Single(), "text"));
+                form.Close();
+            }
+            finally { link.Stop(); }
+        }
+
+        [Fact]
         public void AnUpdateIsSwappedInOnlyWhenItsHashMatches()
         {
             using (var server = new ServerFixture())
