@@ -44,8 +44,10 @@ namespace Brivaza.Tests
             try
             {
                 Func<string, object[]> sent = what => (_server.Call("GET", "/stand-in/agents/" + id)[what] as object[]) ?? new object[0];
-                Assert.True(App.WaitFor(() => App.ReadLog(dir).Contains("support request #1 sent")));
-                Assert.Equal("My printer is broken", Json.Str(sent("requests").Cast<System.Collections.Generic.Dictionary<string, object>>().Single(), "text"));
+                Assert.True(App.WaitFor(() => sent("requests").Length > 0));
+                var request = sent("requests").Cast<System.Collections.Generic.Dictionary<string, object>>().Single();
+                Assert.Equal("My printer is broken", Json.Str(request, "text"));
+                Assert.True(App.WaitFor(() => App.ReadLog(dir).Contains("support request #" + Json.Int(request, "number") + " sent")));
 
                 _server.Call("POST", "/stand-in/agents/" + id + "/send", Json.Obj("t", "updates", "op", "list"));
                 Assert.True(App.WaitFor(() => sent("results").Any(r => Json.Str(r as System.Collections.Generic.Dictionary<string, object>, "t") == "updates-result")));
@@ -79,9 +81,9 @@ namespace Brivaza.Tests
                 var note = Field<System.Windows.Forms.Label>("_note");
                 var until = DateTime.UtcNow.AddSeconds(20);
                 while (!note.Text.StartsWith("Request #") && DateTime.UtcNow < until) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(20); }
-                Assert.StartsWith("Request #1 sent", note.Text);
-                var sent = (object[])_server.Call("GET", "/stand-in/agents/" + s.DeviceId)["requests"];
-                Assert.Equal("The printer jams", Json.Str((System.Collections.Generic.Dictionary<string, object>)sent.Single(), "text"));
+                var sent = (System.Collections.Generic.Dictionary<string, object>)((object[])_server.Call("GET", "/stand-in/agents/" + s.DeviceId)["requests"]).Single();
+                Assert.Equal("The printer jams", Json.Str(sent, "text"));
+                Assert.StartsWith("Request #" + Json.Int(sent, "number") + " sent", note.Text);
                 form.Close();
             }
             finally { link.Stop(); }
