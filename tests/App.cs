@@ -28,6 +28,8 @@ namespace Brivaza.Tests
             var psi = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
             psi.EnvironmentVariables["BRIVAZA_NO_LINK_HANDLER"] = "1";
+            // A viewer window would offer this machine's own interface addresses for the direct path: tests stay on loopback.
+            psi.EnvironmentVariables["BRIVAZA_NO_P2P"] = "1";
             if (env != null) foreach (var kv in env) psi.EnvironmentVariables[kv.Key] = kv.Value;
             var p = new Process { StartInfo = psi };
             var err = new StringBuilder();

@@ -144,9 +144,10 @@ namespace Brivaza.Tests
                 var link = v.Channel.NewDirect();
                 v.Channel.AttachDirect(link);
                 link.Discover("127.0.0.1", port, 1000);
-                var answer = Ask(v, "p2p", "k", "p2p", "c", link.Candidates());
+                // Only the loopback candidates (the reflected ones): tests send nothing to the machine's other addresses.
+                var answer = Ask(v, "p2p", "k", "p2p", "c", link.Candidates().Where(c => c.StartsWith("127.")).ToList());
                 Assert.NotEmpty(Json.Strings(answer, "c"));
-                link.Start(Json.Strings(answer, "c"));
+                link.Start(Json.Strings(answer, "c").Where(c => c.StartsWith("127.")));
                 Assert.True(App.WaitFor(() => v.Channel.Direct, 10));
                 Assert.True(Json.Bool(Ask(v, "state", "k", "awake", "on", true), "awake"));
             });
