@@ -37,6 +37,7 @@ namespace Brivaza
 
         public static string ExePath
         {
+            // The program's own file: under Mono the process's main module is mono itself.
             get { return System.Reflection.Assembly.GetEntryAssembly().Location; }
         }
 
