@@ -75,7 +75,8 @@ namespace Brivaza
                     try { error = Open(forms, picture, page, text) ?? error; }
                     catch (Exception e) { error = "The privacy screen could not be shown: " + e.Message; }
                     finally { ready.Set(); }
-                    if (forms.Count > 0) Application.Run();
+                    // The first cover is the loop's main form: closing it ends this thread's loop alone (ExitThread ends the main window's too under Mono).
+                    if (forms.Count > 0) Application.Run(new ApplicationContext(forms[0]));
                     if (picture != null) picture.Dispose();
                 }) { IsBackground = true, Name = "privacy screen" };
                 thread.SetApartmentState(ApartmentState.STA);      // the browser needs it
@@ -130,7 +131,6 @@ namespace Brivaza
                 forms[0].Invoke((Action)delegate
                 {
                     foreach (var f in forms) f.Close();
-                    Application.ExitThread();
                 });
             }
             catch (Exception e) { Log.Info("privacy screen: " + e.Message); }

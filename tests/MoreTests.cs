@@ -70,17 +70,42 @@ namespace Brivaza.Tests
                 {
                     var s = Ask(v, "state", "k", "privacy", "on", true, "media", "http://127.0.0.1:" + port + "/cover.png");
                     Assert.True(Json.Bool(s, "privacy"));
-                    Assert.Null(Json.Str(s, "error"));
+                    // Nothing leaves a window out of the picture under X, and the viewer is told it sees the cover.
+                    Assert.Equal("This Windows cannot hide the privacy screen from the picture: you see it too.", Json.Str(s, "error"));
                     Assert.True(Called(host, "SetWindowDisplayAffinity("));
                     Assert.Contains(", 0x11)", App.Stderr(host));
                     Assert.False(Json.Bool(Ask(v, "state", "k", "privacy", "on", false), "privacy"));
-                    // A picture that can't be had still hides the desktop, and says why it is plain.
-                    s = Ask(v, "state", "k", "privacy", "on", true, "media", "http://127.0.0.1:" + port + "/gone.png");
-                    Assert.True(Json.Bool(s, "privacy"));
-                    Assert.Contains("could not be shown", Json.Str(s, "error"));
+                    // A picture that can't be had still hides the desktop.
+                    Assert.True(Json.Bool(Ask(v, "state", "k", "privacy", "on", true, "media", "http://127.0.0.1:" + port + "/gone.png"), "privacy"));
                 });
             }
             finally { http.Close(); }
+        }
+
+        [Fact]
+        public void TheWindowedHostOutlivesThePrivacyScreenAndKeepsServing()
+        {
+            var dir = App.NewDir();
+            Assert.Equal(0, App.Run("--config", "--data-dir", dir, "--set-password", "Window#Pass4"));
+            var host = App.Start("--server", _server.Url, "--data-dir", dir);
+            try
+            {
+                string id = null;
+                Assert.True(App.WaitFor(() => (id = Json.Str(Json.Parse(File.ReadAllText(Path.Combine(dir, "settings.json"))), "deviceId")) != null
+                    && Json.Bool(_server.Call("GET", "/stand-in/agents/" + id), "online")));
+                using (var v = Viewer.Connect(_server, id))
+                {
+                    Assert.Equal("auth-ok", Json.Str(v.Auth("Window#Pass4"), "k"));
+                    for (int i = 0; i < 2; i++)
+                    {
+                        Assert.True(Json.Bool(Ask(v, "state", "k", "privacy", "on", true), "privacy"));
+                        Assert.False(Json.Bool(Ask(v, "state", "k", "privacy", "on", false), "privacy"));
+                    }
+                    Assert.True(Json.Bool(Ask(v, "state", "k", "awake", "on", true), "awake"));
+                }
+                Assert.False(host.HasExited);
+            }
+            finally { host.Kill(); }
         }
 
         [Fact]

@@ -235,7 +235,8 @@ API intptr_t CallNextHookEx(void *h, int code, intptr_t w, intptr_t l) { (void)h
 
 API int LockWorkStation(void) { say("LockWorkStation()"); return 1; }
 API int ExitWindowsEx(uint32_t flags, uint32_t reason) { say("ExitWindowsEx(0x%x, 0x%x)", flags, reason); return 1; }
-API int SetWindowDisplayAffinity(void *hwnd, uint32_t affinity) { say("SetWindowDisplayAffinity(0x%lx, 0x%x)", H(hwnd), affinity); return 1; }
+/* Nothing leaves a window out of the picture under X: FALSE, as an older Windows answers. */
+API int SetWindowDisplayAffinity(void *hwnd, uint32_t affinity) { say("SetWindowDisplayAffinity(0x%lx, 0x%x)", H(hwnd), affinity); return 0; }
 API int SetLayeredWindowAttributes(void *hwnd, uint32_t key, uint8_t alpha, uint32_t flags) { say("SetLayeredWindowAttributes(0x%lx, 0x%x, %u, 0x%x)", H(hwnd), key, alpha, flags); return 1; }
 
 /* pvParam is printed as the text it is for SPI_SETDESKWALLPAPER, else as its address. */
