@@ -39,7 +39,8 @@ namespace Brivaza {
                 var r = new Dictionary<string, object>();
                 // A file list wins over an image. At most 5000 paths are sent. An empty dictionary
                 // is sent when neither kind is present.
-                if (Clipboard.ContainsFileDropList())
+                // Mono reports a file list for any content and then gives null, so the list itself is checked too.
+                if (Clipboard.ContainsFileDropList() && Clipboard.GetFileDropList() != null)
                     r["files"] = Clipboard.GetFileDropList().Cast<string>().Take(5000).ToArray();
                 else if (Clipboard.ContainsImage()) {
                     string fp; var png = ClipFiles.ReadImage(out fp);
@@ -51,8 +52,10 @@ namespace Brivaza {
                 using (var cl = new NamedPipeClientStream(".", pipe, PipeDirection.Out)) {
                     cl.Connect(5000);
                     // The helper waits for the drain before closing, so the service's read loop
-                    // sees the full body and then end-of-stream.
-                    cl.Write(data, 0, data.Length); cl.Flush(); cl.WaitForPipeDrain();
+                    // sees the full body and then end-of-stream. A Unix socket (Mono) has no drain
+                    // to wait for: what was written is delivered before the close.
+                    cl.Write(data, 0, data.Length); cl.Flush();
+                    try { cl.WaitForPipeDrain(); } catch (PlatformNotSupportedException) { }
                 }
                 return 0;
             } catch { return 1; }

@@ -135,6 +135,26 @@ namespace Brivaza.Tests
         }
 
         [Fact]
+        public void KeysTypedInTheViewerWindowReachTheHostThroughItsKeyboardHook()
+        {
+            Process host;
+            var status = App.StartHost(_server, App.NewDir(), out host);
+            var viewer = App.Start("--server", _server.Url, "--data-dir", App.NewDir(), Json.Str(status, "id"), Json.Str(status, "password"));
+            try
+            {
+                Assert.True(App.WaitFor(() => App.Stderr(viewer).Contains("SetWindowsHookExA(13, ")), App.Stderr(viewer));
+                Process.Start("xdotool", "type --delay 50 'Hi 5!'").WaitForExit();
+                Process.Start("xdotool", "key ctrl+a Return").WaitForExit();
+                Assert.True(App.WaitFor(() => App.Stderr(host).Contains("keyboard wVk=0xd wScan=0x0 flags=0x2]"), 20), App.Stderr(host));
+                // H, I, space, 5, the left Shift and 1 for "!", the left Ctrl and A, Enter: each down and up.
+                foreach (var vk in new[] { "0x48", "0x49", "0x20", "0x35", "0xa0", "0x31", "0xa2", "0x41", "0xd" })
+                    foreach (var flags in new[] { "0x0", "0x2" })
+                        Assert.Contains("keyboard wVk=" + vk + " wScan=0x0 flags=" + flags + "]", App.Stderr(host));
+            }
+            finally { viewer.Kill(); host.Kill(); }
+        }
+
+        [Fact]
         public void AMeetingViewerWatchesThePresenterButCannotControlIt()
         {
             Process host = null; Viewer v = null;

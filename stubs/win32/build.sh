@@ -9,7 +9,7 @@ if ! command -v gcc >/dev/null; then
     sudo=; [ "$(id -u)" = 0 ] || sudo=sudo
     $sudo apt-get update && $sudo apt-get install -y gcc
 fi
-gcc -shared -fPIC -O2 -Wall -Wextra -fvisibility=hidden -o "$here/libwin32.so" "$here/win32.c"
+gcc -shared -fPIC -O2 -Wall -Wextra -fvisibility=hidden -o "$here/libwin32.so" "$here/win32.c" -lXtst -lXss -lX11 -lpthread
 if [ -n "$1" ]; then
     cp "$here/libwin32.so" "$here/Brivaza.exe.config" "$1/"
 fi

@@ -6,8 +6,14 @@
    32 bits, ref and out are pointers.
    A query answers that there is nothing (FALSE, NULL, 0) unless Linux has the real answer
    (tick count, CPU times, memory). An action prints one line to stderr,
-   "win32 stand-in: NAME(arguments)", and reports success. The stand-in never hands out a
-   handle, so a call that releases one answers FALSE. */
+   "win32 stand-in: NAME(arguments)", and reports success. The stand-in hands out no handle
+   but a low-level keyboard hook's, so a call that releases another answers FALSE.
+   SetWindowsHookEx for WH_KEYBOARD_LL (13) does the hook's work on the X server named by
+   DISPLAY: a thread of its own receives every key press and release through the RECORD
+   extension and calls the hook procedure with WM_KEYDOWN or WM_KEYUP and a KBDLLHOOKSTRUCT
+   holding the key's Windows virtual-key code; UnhookWindowsHookEx stops it. X can't swallow a
+   key, so what the procedure returns changes nothing. GetLastInputInfo answers from the X
+   server's idle time (MIT-SCREEN-SAVER). */
 
 #define _GNU_SOURCE
 #include <stdarg.h>
@@ -17,6 +23,11 @@
 #include <string.h>
 #include <time.h>
 #include <unistd.h>
+#include <pthread.h>
+#include <X11/XKBlib.h>
+#include <X11/keysym.h>
+#include <X11/extensions/record.h>
+#include <X11/extensions/scrnsaver.h>
 
 #define API __attribute__((visibility("default")))
 #define H(p) ((unsigned long)(uintptr_t)(p)) /* a handle or pointer, printed 0x... */
@@ -163,8 +174,17 @@ API void *GetClipboardData(uint32_t format) { (void)format; return NULL; }
 
 typedef struct { uint32_t cbSize, dwTime; } LASTINPUTINFO;
 
-/* No input is seen here, so the last one is now: idle 0. */
-API int GetLastInputInfo(LASTINPUTINFO *l) { l->dwTime = (uint32_t)ticks(); return 1; }
+/* The tick of the X server's last input; FALSE without a display. */
+API int GetLastInputInfo(LASTINPUTINFO *l)
+{
+    XScreenSaverInfo info;
+    int ok = 0;
+    Display *d = XOpenDisplay(NULL);
+    if (!d) return 0;
+    if (XScreenSaverQueryInfo(d, DefaultRootWindow(d), &info)) { l->dwTime = (uint32_t)(ticks() - info.idle); ok = 1; }
+    XCloseDisplay(d);
+    return ok;
+}
 
 typedef struct
 {
@@ -219,16 +239,115 @@ API int BlockInput(int block) { say("BlockInput(%d)", block); return 1; }
 /* No layout to look a key up in: 0, as Windows answers for a key it has no translation for. */
 API uint32_t MapVirtualKeyW(uint32_t code, uint32_t type) { (void)code; (void)type; return 0; }
 
-/* The hook is never called here, and the viewer goes on without one: NULL. */
+typedef struct { uint32_t vkCode, scanCode, flags, time; uintptr_t dwExtraInfo; } KBDLLHOOKSTRUCT;
+typedef intptr_t (*HOOKPROC)(int code, uintptr_t wParam, intptr_t lParam);
+
+/* A keyboard hook: the RECORD context, the thread it runs on, and each X key code's virtual
+   key (0: not passed on) and extended flag, read once from the keyboard map. */
+typedef struct
+{
+    Display *control, *data;
+    XRecordContext context;
+    pthread_t thread;
+    HOOKPROC proc;
+    uint8_t vk[256], extended[256];
+} HOOK;
+
+/* The Windows virtual key of a key's unshifted keysym, and whether Windows flags it extended. */
+static uint8_t vk_for(KeySym s, uint8_t *extended)
+{
+    static const struct { KeySym sym; uint8_t vk, extended; } keys[] =
+    {
+        { XK_Return, 0x0D, 0 }, { XK_BackSpace, 0x08, 0 }, { XK_Tab, 0x09, 0 }, { XK_Escape, 0x1B, 0 },
+        { XK_space, 0x20, 0 }, { XK_Caps_Lock, 0x14, 0 }, { XK_Prior, 0x21, 1 }, { XK_Next, 0x22, 1 },
+        { XK_End, 0x23, 1 }, { XK_Home, 0x24, 1 }, { XK_Left, 0x25, 1 }, { XK_Up, 0x26, 1 },
+        { XK_Right, 0x27, 1 }, { XK_Down, 0x28, 1 }, { XK_Insert, 0x2D, 1 }, { XK_Delete, 0x2E, 1 },
+        { XK_Shift_L, 0xA0, 0 }, { XK_Shift_R, 0xA1, 0 }, { XK_Control_L, 0xA2, 0 }, { XK_Control_R, 0xA3, 1 },
+        { XK_Alt_L, 0xA4, 0 }, { XK_Alt_R, 0xA5, 1 }, { XK_Super_L, 0x5B, 1 }, { XK_Super_R, 0x5C, 1 },
+        { XK_semicolon, 0xBA, 0 }, { XK_equal, 0xBB, 0 }, { XK_comma, 0xBC, 0 }, { XK_minus, 0xBD, 0 },
+        { XK_period, 0xBE, 0 }, { XK_slash, 0xBF, 0 }, { XK_grave, 0xC0, 0 }, { XK_bracketleft, 0xDB, 0 },
+        { XK_backslash, 0xDC, 0 }, { XK_bracketright, 0xDD, 0 }, { XK_apostrophe, 0xDE, 0 }, { XK_less, 0xE2, 0 },
+    };
+    *extended = 0;
+    if (s >= XK_a && s <= XK_z) return (uint8_t)(0x41 + (s - XK_a));
+    if (s >= XK_0 && s <= XK_9) return (uint8_t)(0x30 + (s - XK_0));
+    if (s >= XK_F1 && s <= XK_F12) return (uint8_t)(0x70 + (s - XK_F1));
+    for (size_t i = 0; i < sizeof keys / sizeof keys[0]; i++)
+        if (keys[i].sym == s) { *extended = keys[i].extended; return keys[i].vk; }
+    return 0;
+}
+
+/* One recorded event: a key press or release goes to the hook procedure. */
+static void recorded(XPointer arg, XRecordInterceptData *d)
+{
+    HOOK *h = (HOOK *)arg;
+    if (d->category == XRecordFromServer && d->data_len > 0)
+    {
+        int type = d->data[0] & 0x7F, code = d->data[1];
+        if ((type == KeyPress || type == KeyRelease) && h->vk[code])
+        {
+            KBDLLHOOKSTRUCT k = { h->vk[code], 0, h->extended[code] | (type == KeyRelease ? 0x80 : 0), (uint32_t)ticks(), 0 };
+            h->proc(0, type == KeyPress ? 0x0100 : 0x0101, (intptr_t)&k);
+        }
+    }
+    XRecordFreeData(d);
+}
+
+/* Runs until UnhookWindowsHookEx disables the context. */
+static void *record(void *arg)
+{
+    HOOK *h = arg;
+    XRecordEnableContext(h->data, h->context, recorded, (XPointer)h);
+    return NULL;
+}
+
+/* Only WH_KEYBOARD_LL is done, and only with a display that has RECORD: else NULL. */
 static void *hook(const char *name, int id, void *proc, void *module, uint32_t thread)
 {
+    int major, minor;
     say("%s(%d, 0x%lx, 0x%lx, %u)", name, id, H(proc), H(module), thread);
+    if (id != 13) return NULL;
+    HOOK *h = calloc(1, sizeof *h);
+    h->proc = (HOOKPROC)proc;
+    h->control = XOpenDisplay(NULL);
+    h->data = XOpenDisplay(NULL);
+    if (h->control && h->data && XRecordQueryVersion(h->control, &major, &minor))
+    {
+        XRecordClientSpec clients = XRecordAllClients;
+        XRecordRange *range = XRecordAllocRange();
+        range->device_events.first = KeyPress;
+        range->device_events.last = KeyRelease;
+        h->context = XRecordCreateContext(h->control, 0, &clients, 1, &range, 1);
+        XFree(range);
+        for (int code = 8; code < 256; code++)
+            h->vk[code] = vk_for(XkbKeycodeToKeysym(h->control, (KeyCode)code, 0, 0), &h->extended[code]);
+        XSync(h->control, False);
+        if (h->context && pthread_create(&h->thread, NULL, record, h) == 0) return h;
+        if (h->context) XRecordFreeContext(h->control, h->context);
+    }
+    if (h->control) XCloseDisplay(h->control);
+    if (h->data) XCloseDisplay(h->data);
+    free(h);
     return NULL;
 }
 
 API void *SetWindowsHookExA(int id, void *proc, void *module, uint32_t thread) { return hook("SetWindowsHookExA", id, proc, module, thread); }
 API void *SetWindowsHookExW(int id, void *proc, void *module, uint32_t thread) { return hook("SetWindowsHookExW", id, proc, module, thread); }
-API int UnhookWindowsHookEx(void *h) { (void)h; return 0; }
+
+API int UnhookWindowsHookEx(void *handle)
+{
+    HOOK *h = handle;
+    if (!h) return 0;
+    XRecordDisableContext(h->control, h->context);
+    XSync(h->control, False);
+    pthread_join(h->thread, NULL);
+    XRecordFreeContext(h->control, h->context);
+    XCloseDisplay(h->control);
+    XCloseDisplay(h->data);
+    free(h);
+    return 1;
+}
+
 API intptr_t CallNextHookEx(void *h, int code, intptr_t w, intptr_t l) { (void)h; (void)code; (void)w; (void)l; return 0; }
 
 /* ---------- user32: session, desktop, display ---------- */
@@ -330,12 +449,13 @@ API int DeleteObject(void *obj) { (void)obj; return 0; }
 
 API int WTSQueryUserToken(uint32_t session, void **token) { (void)session; *token = NULL; return 0; }
 
+/* No Windows sign-ins here: success, with none. */
 API int WTSEnumerateSessionsW(void *server, uint32_t reserved, uint32_t version, void **sessions, uint32_t *count)
 {
     (void)server; (void)reserved; (void)version;
     *sessions = NULL;
     *count = 0;
-    return 0;
+    return 1;
 }
 
 API int WTSQuerySessionInformationW(void *server, uint32_t session, int infoClass, void **buffer, uint32_t *bytes)
