@@ -86,7 +86,7 @@ namespace Brivaza
             int id = Json.Int(d, "id", -1);
             Tuple<Tunnel, Forward> e;
             lock (_tunnels) if (!_tunnels.TryGetValue(id, out e)) return;
-            if (Json.Str(d, "k") == "tun-close") { e.Item1.End(); return; }
+            if (Json.Str(d, "k") == "tun-close") { e.Item1.End(Json.Bool(d, "eof")); return; }
             string error = Json.Str(d, "error");
             lock (Forwards)
             {

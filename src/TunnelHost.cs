@@ -27,7 +27,7 @@ namespace Brivaza
             if (Json.Str(d, "k") == "tun-open") { Open(id, Json.Str(d, "host", ""), Json.Int(d, "port", 0)); return; }
             Tunnel t;
             lock (_tunnels) if (!_tunnels.TryGetValue(id, out t)) return;
-            t.End();
+            t.End(Json.Bool(d, "eof"));
         }
 
         private async void Open(int id, string host, int port)

@@ -8,7 +8,9 @@ namespace Brivaza
     // Port forwarding's wire, the same for both ends of a session:
     //   tun-open  {id, host, port}   the end that accepted a connection asks the other end to connect to host:port
     //   tun-ready {id, error}        the connecting end's answer; no error means the connection is up
-    //   tun-close {id}               either end: that connection is over
+    //   tun-close {id, eof}          either end: that connection is over; with eof true, only that end's side stopped
+    //                                sending: the other end shuts down its socket's sending side, and the connection
+    //                                is over once both sides have
     //   [5][id:4][bytes]             the bytes of one connection, the id big-endian
     //   rtun-add {port, host, hport}, rtun-remove {port}   the viewer asks the host to listen on port (or to stop)
     //   rtun-r {port, target, error}                       the host's answer; target is "host:hport", null once removed
@@ -35,7 +37,7 @@ namespace Brivaza
         private readonly TcpClient _tcp;
         private readonly NetworkStream _s;
         private Task _writes = Task.FromResult(0);
-        private int _closed;
+        private int _closed, _done;     // _done: the directions that ended well, 2 for both
 
         public Tunnel(SecureChannel ch, int id, TcpClient tcp)
         {
@@ -43,7 +45,8 @@ namespace Brivaza
             _s = tcp.GetStream();
         }
 
-        // The connection's bytes go to the other end until it ends; the channel's send paces the reads.
+        // The connection's bytes go to the other end until it stops sending, which the other end is told;
+        // the channel's send paces the reads.
         public async void Start()
         {
             var buf = new byte[5 + 32768];
@@ -53,7 +56,8 @@ namespace Brivaza
             {
                 int n;
                 while ((n = await _s.ReadAsync(buf, 5, buf.Length - 5).ConfigureAwait(false)) > 0)
-                    if (!await _ch.Send(buf, 5 + n).ConfigureAwait(false)) break;
+                    if (!await _ch.Send(buf, 5 + n).ConfigureAwait(false)) { Close(true); return; }
+                if (await _ch.SendJson(Json.Obj("k", "tun-close", "id", Id, "eof", true)).ConfigureAwait(false)) { Done(); return; }
             }
             catch { }
             Close(true);
@@ -68,10 +72,19 @@ namespace Brivaza
             }, TaskScheduler.Default);
         }
 
-        // The other end closed: what it sent before goes out first.
-        public void End()
+        // The other end closed, or with eof stopped sending: what it sent before goes out first.
+        public void End(bool eof)
         {
-            lock (_s) _writes = _writes.ContinueWith(delegate { Close(false); }, TaskScheduler.Default);
+            lock (_s) _writes = _writes.ContinueWith(delegate
+            {
+                if (!eof) { Close(false); return; }
+                try { _tcp.Client.Shutdown(SocketShutdown.Send); Done(); } catch { Close(true); }
+            }, TaskScheduler.Default);
+        }
+
+        private void Done()
+        {
+            if (Interlocked.Increment(ref _done) == 2) Close(false);
         }
 
         public void Close(bool tell)

@@ -16,7 +16,12 @@ namespace Brivaza.Tests
         readonly ServerFixture _server;
         public MoreTests(ServerFixture server) { _server = server; }
 
-        void Session(Action<Viewer, Dictionary<string, object>, Process> body, params string[] config) => App.Session(_server, (v, ok, host, dir) => body(v, ok, host), config);
+        // The host's state comes unasked after auth-ok, so the viewer's More menu matches the new session.
+        void Session(Action<Viewer, Dictionary<string, object>, Process> body, params string[] config) => App.Session(_server, (v, ok, host, dir) =>
+        {
+            Assert.Equal(false, v.Next(k => k == "state")?["awake"]);
+            body(v, ok, host);
+        }, config);
 
         static Dictionary<string, object> Ask(Viewer v, string answer, params object[] message)
         {
@@ -96,6 +101,7 @@ namespace Brivaza.Tests
                 using (var v = Viewer.Connect(_server, id))
                 {
                     Assert.Equal("auth-ok", Json.Str(v.Auth("Window#Pass4"), "k"));
+                    Assert.Equal(false, v.Next(k => k == "state")?["privacy"]);
                     for (int i = 0; i < 2; i++)
                     {
                         Assert.True(Json.Bool(Ask(v, "state", "k", "privacy", "on", true), "privacy"));

@@ -51,6 +51,30 @@ namespace Brivaza.Tests
         }
 
         [Fact]
+        public void AForwardedClientThatStopsSendingStillGetsTheWholeReplyThenTheEnd()
+        {
+            using (var echo = new Echo())
+                WithSession((v, messages) =>
+                {
+                    var client = new TunnelClient(v.Channel, 0);
+                    messages.Handler = d => client.OnMessage(d);
+                    messages.Frames = client.OnData;
+                    int port = FreePort();
+                    client.Add(port, "127.0.0.1", echo.Port);
+                    using (var a = new TcpClient("127.0.0.1", port))
+                    {
+                        var big = new byte[1 << 20];
+                        new Random(2).NextBytes(big);
+                        var send = System.Threading.Tasks.Task.Run(() => { a.GetStream().Write(big, 0, big.Length); a.Client.Shutdown(SocketShutdown.Send); });
+                        Assert.Equal(big, Read(a, big.Length));
+                        Assert.Equal(0, a.GetStream().Read(new byte[1], 0, 1));
+                        send.Wait();
+                    }
+                    client.Dispose();
+                });
+        }
+
+        [Fact]
         public void ReverseForwardReachesTheViewersSideUntilRemoved()
         {
             using (var echo = new Echo())
