@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Installs what is missing (Mono, Xvfb, gcc, the X headers the Windows stand-in needs, xdotool for
-# the tests, fonts from Debian), then builds Brivaza.exe, the tests and both stand-ins (stubs/server,
+# Installs what is missing (Mono, Xvfb, gcc, the X headers the Windows stand-in needs, xdotool and
+# xclip for the tests, fonts from Debian), then builds Brivaza.exe, the tests and both stand-ins (stubs/server,
 # stubs/win32).
 set -e
 top=$(cd "$(dirname "$0")" && pwd)
@@ -11,6 +11,7 @@ command -v gcc >/dev/null || need+=(gcc)
 [ -e /usr/include/X11/extensions/record.h ] || need+=(libx11-dev libxtst-dev)
 [ -e /usr/include/X11/extensions/scrnsaver.h ] || need+=(libxss-dev)
 command -v xdotool >/dev/null || need+=(xdotool)
+command -v xclip >/dev/null || need+=(xclip)
 [ -e /usr/lib/libgdiplus.so ] || [ -e /usr/lib/x86_64-linux-gnu/libgdiplus.so.0 ] || need+=(libgdiplus)
 fc-list 2>/dev/null | grep -qi dejavu || need+=(fonts-dejavu-core)
 if [ ${#need[@]} -gt 0 ]; then

@@ -1,8 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Brivaza.Tests
@@ -53,6 +58,45 @@ namespace Brivaza.Tests
         }
 
         static byte[] Random(int n) { var b = new byte[n]; new Random(n).NextBytes(b); return b; }
+
+        // The service's end of the clipboard helper's pipe: gives what the helper sent, or sends it what is given.
+        static string ServeHelper(string send, Func<string, int> helper)
+        {
+            string name = "Brivaza.clip." + Guid.NewGuid().ToString("N");
+            var pipe = new NamedPipeServerStream(name, send == null ? PipeDirection.In : PipeDirection.Out);
+            var service = Task.Run(() =>
+            {
+                using (pipe)
+                {
+                    pipe.WaitForConnection();
+                    if (send == null) return new StreamReader(pipe).ReadToEnd();
+                    pipe.Write(Encoding.UTF8.GetBytes(send), 0, Encoding.UTF8.GetByteCount(send));
+                    return null;
+                }
+            });
+            Assert.Equal(0, helper(name));
+            Assert.True(service.Wait(10000));
+            return service.Result;
+        }
+
+        [Fact]
+        public void TheClipboardHelperHandsOverTheFilesOrNothingAndSetsWhatItIsSent()
+        {
+            // Plain text put there by another program: --clip-read, as the service starts it, sends nothing.
+            using (var xclip = Process.Start(new ProcessStartInfo("xclip", "-selection clipboard") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true }))
+            { xclip.StandardInput.Write("plain words"); xclip.StandardInput.Close(); xclip.WaitForExit(); }
+            Assert.Equal("{}", ServeHelper(null, name => { using (var p = App.Start("--clip-read", name)) { p.WaitForExit(30000); return p.ExitCode; } }));
+
+            var file = Path.Combine(App.NewDir(), "a.txt");
+            File.WriteAllText(file, "a");
+            Clipboard.SetFileDropList(new StringCollection { file });
+            Assert.Equal(new[] { file }, Json.Strings(Json.Parse(ServeHelper(null, ClipAgent.Report)), "files"));
+
+            ServeHelper(Json.Write(Json.Obj("text", "sent words")), ClipAgent.Take);
+            Assert.Equal("sent words", Clipboard.GetText());
+            ServeHelper(Json.Write(Json.Obj("files", new[] { file })), ClipAgent.Take);
+            Assert.Equal(new[] { file }, Clipboard.GetFileDropList().Cast<string>());
+        }
 
         [Fact]
         public void TheHomeViewListsAndAFileGoesThereAndBack()
