@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Installs what is missing (Mono, Xvfb, gcc, the X headers the Windows stand-in needs, xdotool and
-# xclip for the tests, fonts from Debian), then builds Brivaza.exe, the tests and both stand-ins (stubs/server,
-# stubs/win32).
+# xclip for the tests, fonts from Debian), then builds Brivaza.exe, the tests and both stand-ins
+# (stubs/server, stubs/win32).
 set -e
 top=$(cd "$(dirname "$0")" && pwd)
 need=()
@@ -20,4 +20,4 @@ fi
 dotnet build "$top/src/Brivaza.csproj" -nologo -v q
 dotnet build "$top/tests/Brivaza.Tests.csproj" -nologo -v q
 dotnet build "$top/stubs/server/BrivazaServer.csproj" -c Release -nologo -v q
-bash "$top/stubs/win32/build.sh" "$top/src/bin/Debug/net48"
+bash "$top/stubs/win32/build.sh" "$top/src/bin/Debug/net48" "$top/tests/bin/Debug/net48"

@@ -11,7 +11,7 @@ fi
 export ComSpec=/bin/sh MONO_IOMAP=all
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/*/tools/net48 | tail -n 1)
 set +e
-mono "$runner/xunit.console.exe" "$top/tests/bin/Debug/net48/Brivaza.Tests.dll" -xml "$top/tests/results.xml" -parallel none
+mono "$runner/xunit.console.exe" "$top/tests/bin/Debug/net48/Brivaza.Tests.dll" -xml "$top/tests/results.xml" -parallel none -noshadow
 rc=$?
 set -e
 python3 - "$top/tests/results.xml" <<'PY'

@@ -46,6 +46,31 @@ namespace Brivaza.Tests
         }
 
         [Fact]
+        public void TheMainWindowsSignInLinkShowsAgainstItsRightEdgeAndOpensTheDialog()
+        {
+            typeof(Settings).GetProperty("Dir").SetValue(null, App.NewDir());
+            var s = Settings.Load(false);
+            s.Server = _server.Url;
+            var link = new ServerLink(s, false);
+            using (var form = new MainForm(s, link, new HostManager(s, link, false), new RemoteActions(link, s)))
+            using (var timer = new System.Windows.Forms.Timer { Interval = 200 })
+            {
+                form.Show();
+                Pump(() => form.Visible);
+                var signIn = Field<LinkLabel>(form, "_accountLink");
+                Assert.Equal(740, signIn.Right);
+                bool opened = false;
+                timer.Tick += delegate { var d = Application.OpenForms.OfType<AccountForm>().FirstOrDefault(); if (d != null) { opened = true; d.Close(); } };
+                timer.Start();
+                var p = signIn.PointToScreen(new System.Drawing.Point(signIn.Width / 2, signIn.Height / 2));
+                System.Diagnostics.Process.Start("xdotool", "mousemove " + p.X + " " + p.Y + " click 1").WaitForExit();
+                Pump(() => opened);
+                Assert.True(opened);
+            }
+            link.Stop();
+        }
+
+        [Fact]
         public void SignInWithAndWithoutTheCodeRegisterAndSignOut()
         {
             var dir = App.NewDir();

@@ -1,8 +1,8 @@
 #!/bin/bash
 # Stand-in for the Windows system libraries under Mono: builds libwin32.so from win32.c and,
-# given the folder Brivaza.exe is in, copies it there with Brivaza.exe.config, whose dllmap
+# given the folders Brivaza.exe is in, copies it there with Brivaza.exe.config, whose dllmap
 # lines send user32.dll, kernel32.dll and the rest to it.
-# Usage: bash stubs/win32/build.sh [EXE_FOLDER]
+# Usage: bash stubs/win32/build.sh [EXE_FOLDER...]
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 if ! command -v gcc >/dev/null; then
@@ -10,6 +10,6 @@ if ! command -v gcc >/dev/null; then
     $sudo apt-get update && $sudo apt-get install -y gcc
 fi
 gcc -shared -fPIC -O2 -Wall -Wextra -fvisibility=hidden -o "$here/libwin32.so" "$here/win32.c" -lXtst -lXss -lX11 -lpthread
-if [ -n "$1" ]; then
-    cp "$here/libwin32.so" "$here/Brivaza.exe.config" "$1/"
-fi
+for dir in "$@"; do
+    cp "$here/libwin32.so" "$here/Brivaza.exe.config" "$dir/"
+done
