@@ -75,7 +75,8 @@ namespace Brivaza
                     try { error = Open(forms, picture, page, text) ?? error; }
                     catch (Exception e) { error = "The privacy screen could not be shown: " + e.Message; }
                     finally { ready.Set(); }
-                    // The first cover is the loop's main form: closing it ends this thread's loop alone (ExitThread ends the main window's too under Mono).
+                    // The first cover is the loop's main form: closing it ends this thread's loop alone
+                    // (Application.ExitThread ends the main window's loop too under Mono).
                     if (forms.Count > 0) Application.Run(new ApplicationContext(forms[0]));
                     if (picture != null) picture.Dispose();
                 }) { IsBackground = true, Name = "privacy screen" };
