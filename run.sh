@@ -9,7 +9,8 @@ server=$top/stubs/server/bin/Release/net10.0/BrivazaServer.dll
 [ -f "$exe" ] && [ -f "$server" ] && [ -f "$(dirname "$exe")/libwin32.so" ] || bash "$top/build.sh" >&2
 if [ -z "$DISPLAY" ]; then
     export DISPLAY=:${BRIVAZA_DISPLAY:-77}
-    [ -e /tmp/.X11-unix/X${DISPLAY#:} ] || { Xvfb "$DISPLAY" -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1; }
+    Xvfb "$DISPLAY" -screen 0 1280x800x24 >/dev/null 2>&1 &    # ends at once if one serves it already
+    for _ in $(seq 50); do xdotool getdisplaygeometry >/dev/null 2>&1 && break; sleep 0.2; done
 fi
 if ! (exec 3<>/dev/tcp/127.0.0.1/$port) 2>/dev/null; then
     nohup dotnet "$server" --port "$port" > "/tmp/brivaza-server-$port.log" 2>&1 &

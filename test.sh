@@ -6,7 +6,8 @@ top=$(cd "$(dirname "$0")" && pwd)
 bash "$top/build.sh"
 if [ -z "$DISPLAY" ]; then
     export DISPLAY=:${BRIVAZA_TEST_DISPLAY:-78}
-    [ -e /tmp/.X11-unix/X${DISPLAY#:} ] || { Xvfb "$DISPLAY" -screen 0 1280x800x24 >/dev/null 2>&1 & sleep 1; }
+    Xvfb "$DISPLAY" -screen 0 1280x800x24 >/dev/null 2>&1 &    # ends at once if one serves it already
+    for _ in $(seq 50); do xdotool getdisplaygeometry >/dev/null 2>&1 && break; sleep 0.2; done
 fi
 export ComSpec=/bin/sh MONO_IOMAP=all
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/*/tools/net48 | tail -n 1)
