@@ -124,12 +124,9 @@ namespace Brivaza
             Authenticated = true;
             Log.Info("session " + Sid.Substring(0, Math.Min(8, Sid.Length)) + ": " + Description + " connected (" + Auth + ")");
             var screens = ScreenCapturer.Screens();
-            var features = Features();
-            await _ch.SendJson(Json.Obj("k", "auth-ok", "features", features, "perms", _perms.ToList(), "meeting", Meeting,
+            await _ch.SendJson(Json.Obj("k", "auth-ok", "features", Features(), "perms", _perms.ToList(), "meeting", Meeting,
                 "backstage", Kind == "backstage", "screens", ScreenList(screens), "screen", Math.Max(0, screens.FindIndex(s => s.Primary)))).ConfigureAwait(false);
             StartVideo();
-            // The viewer's More menu starts from this session's state, not from its last session's.
-            if (features.Contains("controls")) SendState(null);
             _host.RaiseChanged();
             return true;
         }

@@ -490,10 +490,12 @@ namespace Brivaza
         private void Teardown()
         {
             _authenticated = false;
+            _awake = _blockInput = _privacy = _printing = false;     // the next session starts with none of them
             var clip = _clipFiles; _clipFiles = null; if (clip != null) clip.Dispose();
             Ui(delegate
             {
                 RemoveHook();
+                SetSound(false);
                 _barOn = false;
                 ApplyBar();
                 if (_filesForm != null && !_filesForm.IsDisposed) _filesForm.Dispose();

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static Brivaza.Tests.App;
 
 namespace Brivaza.Tests
 {
@@ -14,14 +15,6 @@ namespace Brivaza.Tests
     {
         readonly ServerFixture _server;
         public AccountTests(ServerFixture server) { _server = server; }
-
-        static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-
-        static void Pump(Func<bool> until)
-        {
-            var end = DateTime.UtcNow.AddSeconds(20);
-            while (!until() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
-        }
 
         // Fills the dialog, presses its button and waits for an answer: a note, a code box, or the dialog closing.
         static void Submit(AccountForm f, string email, string password, string code = null)

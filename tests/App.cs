@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Threading;
+using System.Windows.Forms;
 
 namespace Brivaza.Tests
 {
@@ -41,6 +44,15 @@ namespace Brivaza.Tests
             return p;
         }
         static readonly Dictionary<Process, StringBuilder> _stderr = new Dictionary<Process, StringBuilder>();
+
+        public static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+        /// <summary>Runs this thread's windows until the condition holds or the seconds are over.</summary>
+        public static void Pump(Func<bool> until, int seconds = 20)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!until() && DateTime.UtcNow < end) { Application.DoEvents(); Thread.Sleep(20); }
+        }
 
         public static string Stderr(Process p) { StringBuilder sb; lock (_stderr) sb = _stderr[p]; lock (sb) return sb.ToString(); }
 

@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Windows.Forms;
 using Xunit;
 
 namespace Brivaza.Tests
@@ -16,12 +17,7 @@ namespace Brivaza.Tests
         readonly ServerFixture _server;
         public MoreTests(ServerFixture server) { _server = server; }
 
-        // The host's state comes unasked after auth-ok, so the viewer's More menu matches the new session.
-        void Session(Action<Viewer, Dictionary<string, object>, Process> body, params string[] config) => App.Session(_server, (v, ok, host, dir) =>
-        {
-            Assert.Equal(false, v.Next(k => k == "state")?["awake"]);
-            body(v, ok, host);
-        }, config);
+        void Session(Action<Viewer, Dictionary<string, object>, Process> body, params string[] config) => App.Session(_server, (v, ok, host, dir) => body(v, ok, host), config);
 
         static Dictionary<string, object> Ask(Viewer v, string answer, params object[] message)
         {
@@ -101,7 +97,6 @@ namespace Brivaza.Tests
                 using (var v = Viewer.Connect(_server, id))
                 {
                     Assert.Equal("auth-ok", Json.Str(v.Auth("Window#Pass4"), "k"));
-                    Assert.Equal(false, v.Next(k => k == "state")?["privacy"]);
                     for (int i = 0; i < 2; i++)
                     {
                         Assert.True(Json.Bool(Ask(v, "state", "k", "privacy", "on", true), "privacy"));
@@ -112,6 +107,75 @@ namespace Brivaza.Tests
                 Assert.False(host.HasExited);
             }
             finally { host.Kill(); }
+        }
+
+        // Catches the menu the viewer's More button opens, as it gets its first messages.
+        sealed class MenuCatcher : IMessageFilter
+        {
+            public ContextMenuStrip Menu;
+            public bool PreFilterMessage(ref Message m)
+            {
+                var menu = Control.FromHandle(m.HWnd) as ContextMenuStrip;
+                if (menu != null && menu.Visible) Menu = menu;
+                return false;
+            }
+        }
+
+        [Fact]
+        public void AViewerBackFromARestartedHostFlashesNothingAndItsMenuStartsFromTheNewSession()
+        {
+            var dir = App.NewDir();
+            Assert.Equal(0, App.Run("--config", "--data-dir", dir, "--set-password", "Window#Pass4"));
+            Process host;
+            string id = Json.Str(App.StartHost(_server, dir, out host), "id");
+            typeof(Settings).GetProperty("Dir").SetValue(null, App.NewDir());
+            var settings = Settings.Load(false);
+            settings.Server = _server.Url;
+            Environment.SetEnvironmentVariable("BRIVAZA_NO_P2P", "1");
+            var catcher = new MenuCatcher();
+            Application.AddMessageFilter(catcher);
+            var form = new ViewerForm(settings, id, "Window#Pass4");
+            try
+            {
+                var canvas = App.Field<Control>(form, "_canvas");
+                Func<string> notice = () => (string)canvas.GetType().GetField("Notice").GetValue(canvas);
+                Func<bool> authenticated = () => App.Field<bool>(form, "_authenticated");
+                Func<Dictionary<string, ToolStripMenuItem>> more = () =>
+                {
+                    catcher.Menu = null;
+                    App.Field<Button>(form, "_moreButton").PerformClick();
+                    App.Pump(() => catcher.Menu != null);
+                    return catcher.Menu.Items.OfType<ToolStripMenuItem>().ToDictionary(i => i.Text);
+                };
+                const string awake = "Keep the computer awake", block = "Block its keyboard and mouse";
+                form.Show();
+                App.Pump(authenticated);
+                App.Pump(() => notice() != null, 3);
+                Assert.Null(notice());
+
+                more()[awake].PerformClick();
+                App.Pump(() => App.Field<bool>(form, "_awake"));
+                more()[block].PerformClick();
+                App.Pump(() => App.Field<bool>(form, "_blockInput"));
+                var items = more();
+                Assert.True(items[awake].Checked && items[block].Checked);
+                catcher.Menu.Close();
+
+                host.Kill();
+                host.WaitForExit();
+                App.Pump(() => !authenticated());
+                App.StartHost(_server, dir, out host);
+                App.Pump(authenticated, 60);
+                Assert.True(authenticated());
+                App.Pump(() => notice() != null, 3);
+                Assert.Null(notice());
+                items = more();
+                Assert.False(items[awake].Checked || items[block].Checked);
+                items[awake].PerformClick();
+                Assert.True(Called(host, "SetThreadExecutionState(0x3)"));
+            }
+            // Closed as its user closes it, so its keyboard hook ends with it.
+            finally { form.Close(); Application.RemoveMessageFilter(catcher); host.Kill(); }
         }
 
         [Fact]
