@@ -12,7 +12,10 @@ fi
 export ComSpec=/bin/sh MONO_IOMAP=all
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/*/tools/net48 | tail -n 1)
 set +e
-mono "$runner/xunit.console.exe" "$top/tests/bin/Debug/net48/Brivaza.Tests.dll" -xml "$top/tests/results.xml" -parallel none -noshadow
+# In the runner's own domain: Mono's unload of a test domain can hang for good when its abort
+# lands in the timer thread's sort.
+rm -f "$top/tests/results.xml"
+timeout 1800 mono "$runner/xunit.console.exe" "$top/tests/bin/Debug/net48/Brivaza.Tests.dll" -xml "$top/tests/results.xml" -parallel none -noshadow -noappdomain
 rc=$?
 set -e
 python3 - "$top/tests/results.xml" <<'PY'

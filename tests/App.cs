@@ -13,7 +13,7 @@ namespace Brivaza.Tests
     /// <summary>Starts Brivaza.exe under Mono as a user starts it, each run with its own data folder.</summary>
     static class App
     {
-        public static readonly string Top = Environment.GetEnvironmentVariable("BRIVAZA_TOP") ?? Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+        public static readonly string Top = Environment.GetEnvironmentVariable("BRIVAZA_TOP") ?? Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(App).Assembly.Location), "..", "..", "..", ".."));
         public static readonly string Exe = Environment.GetEnvironmentVariable("BRIVAZA_EXE") ?? Path.Combine(Top, "src", "bin", "Debug", "net48", "Brivaza.exe");
 
         public static string NewDir()
