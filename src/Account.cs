@@ -132,15 +132,14 @@ namespace Brivaza
             token = token ?? s.AccountToken;
             if (!string.IsNullOrEmpty(token)) req.Headers["Authorization"] = "Bearer " + token;
 
-            if (body != null)
-            {
-                req.ContentType = "application/json";
-                var data = Encoding.UTF8.GetBytes(Json.Write(body));
-                using (var st = req.GetRequestStream()) st.Write(data, 0, data.Length);
-            }
-
             try
             {
+                if (body != null)
+                {
+                    req.ContentType = "application/json";
+                    var data = Encoding.UTF8.GetBytes(Json.Write(body));
+                    using (var st = req.GetRequestStream()) st.Write(data, 0, data.Length);
+                }
                 using (var resp = (HttpWebResponse)req.GetResponse())
                 using (var r = new StreamReader(resp.GetResponseStream()))
                     return Json.Parse(r.ReadToEnd()) ?? new Dictionary<string, object>();

@@ -70,9 +70,12 @@ namespace Brivaza
             {
                 using (var sq = Square(img, 32))
                 {
-                    // The icon is made from a handle to the bitmap, so it stays usable after the
-                    // square is disposed.
-                    return Icon.FromHandle(sq.GetHicon());
+                    // The icon is a copy of the one made from a handle to the bitmap, so it owns
+                    // its handle, stays usable after the square is disposed, and the made one is
+                    // destroyed at once.
+                    IntPtr h = sq.GetHicon();
+                    try { using (var made = Icon.FromHandle(h)) return (Icon)made.Clone(); }
+                    finally { Native.DestroyIcon(h); }
                 }
             }
             catch { return null; }

@@ -214,10 +214,11 @@ namespace Brivaza {
                 // never share one.
                 string name = "Brivaza.clip." + Guid.NewGuid().ToString("N");
                 var sec = new PipeSecurity();
-                // SYSTEM keeps full control. Interactive logons get read/write so the helper,
-                // running as the person, can connect. Other accounts are given no rule.
+                // SYSTEM keeps full control. Only the person the helper runs as gets read/write,
+                // so it can connect; other accounts, signed in or not, are given no rule.
                 sec.AddAccessRule(new PipeAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
-                sec.AddAccessRule(new PipeAccessRule(new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.InteractiveSid, null), PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+                using (var person = new System.Security.Principal.WindowsIdentity(user))
+                    sec.AddAccessRule(new PipeAccessRule(person.User, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
                 // The pipe is created before the helper starts, so its name already exists when
                 // the helper connects. Direction follows the verb: In when reading the person's
                 // clipboard, Out when sending to it. It allows one instance, so only one client

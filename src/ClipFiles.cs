@@ -270,8 +270,8 @@ namespace Brivaza {
         public void Dispose() {
             _disposed = true;
             // Every transfer still running is ended and woken, so no upload stays in its
-            // acknowledgement wait after the session has gone.
-            lock (_x) foreach (var x in _x.Values) { x.End.TrySetResult("The session ended"); x.Signal.Set(); }
+            // ready or acknowledgement wait after the session has gone.
+            lock (_x) foreach (var x in _x.Values) { x.Ready.TrySetResult(Json.Obj("error", "The session ended")); x.End.TrySetResult("The session ended"); x.Signal.Set(); }
         }
 
         // ---- this computer's clipboard ---------------------------------------------------------------

@@ -428,6 +428,7 @@ namespace Brivaza {
                         }
                     } catch (UnauthorizedAccessException) {
                     } catch (FileNotFoundException) {
+                    } catch (IOException e) when ((e.HResult & 0xFFFF) == 32) {   // held open by another program (sharing violation)
                     }
                 }
             }

@@ -108,7 +108,7 @@ namespace Brivaza
             void a1(); void a2(); void a3(); void a4();
             [PreserveSig] int GetUINT32(ref Guid key, out int value);
             void a6(); void a7(); void a8(); void a9(); void a10(); void a11(); void a12(); void a13();
-            void a14(); void a15(); void a16(); void a17(); void a18(); void a19(); void a20(); void a21();
+            void a14(); void a15(); void a16(); [PreserveSig] int DeleteItem(ref Guid key); void a18(); void a19(); void a20(); void a21();
             void a22(); void a23(); void a24(); void a25(); void a26(); void a27(); void a28(); void a29();
             void a30();
             void GetSampleFlags(); void SetSampleFlags();
@@ -560,8 +560,10 @@ namespace Brivaza
                 _haveOutput--;
             }
             // The encoder fills the buffer it is lent, so the length is reset first. Otherwise a
-            // short picture would be read back with the tail of the previous one.
-            if (!_ownSamples) _outBuffer.SetCurrentLength(0);
+            // short picture would be read back with the tail of the previous one. The clean point
+            // mark goes too, as an encoder may set it on key frames only.
+            Guid clean = CleanPoint;
+            if (!_ownSamples) { _outBuffer.SetCurrentLength(0); _outSample.DeleteItem(ref clean); }
             var ob = new OutputBuffer
             {
                 Sample = _ownSamples ? IntPtr.Zero : Marshal.GetComInterfaceForObject(_outSample, typeof(IMFSample))
@@ -614,7 +616,8 @@ namespace Brivaza
                     int max, cur;
                     // An empty output, or one that cannot be locked, yields null rather than a
                     // zero-length picture.
-                    if (ob2.Lock(out p, out max, out cur) < 0 || cur <= 0) return null;
+                    if (ob2.Lock(out p, out max, out cur) < 0) return null;
+                    if (cur <= 0) { ob2.Unlock(); return null; }
                     result = new byte[cur];
                     Marshal.Copy(p, result, 0, cur);
                     ob2.Unlock();

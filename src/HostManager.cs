@@ -281,8 +281,9 @@ namespace Brivaza
                     s.Cleanup();
                     bool last;
                     // The removal and the "last" check share one lock, so two sessions ending
-                    // together cannot both see themselves as the last.
-                    lock (_sessions) { _sessions.Remove(s); last = _sessions.Count == 0; }
+                    // together cannot both see themselves as the last. A session still waiting
+                    // for its password does not count: it never had the screen.
+                    lock (_sessions) { _sessions.Remove(s); last = !_sessions.Any(x => x.Authenticated); }
                     if (s.Authenticated)
                     {
                         // Injected keys or buttons the ending viewer still held down are released

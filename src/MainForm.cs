@@ -581,6 +581,9 @@ namespace Brivaza
             // Only authenticated sessions are listed and counted; others do not appear.
             var sessions = _host.Sessions.Where(s => s.Authenticated).ToList();
             _sessionList.SuspendLayout();
+            // Controls.Clear does not dispose the removed rows, so the old rows are disposed
+            // first.
+            foreach (Control c in _sessionList.Controls.Cast<Control>().ToList()) c.Dispose();
             _sessionList.Controls.Clear();
             foreach (var session in sessions)
             {

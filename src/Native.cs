@@ -12,6 +12,9 @@ namespace Brivaza
         [DllImport("user32.dll")]
         public static extern bool LockWorkStation();
 
+        [DllImport("user32.dll")]
+        public static extern bool DestroyIcon(IntPtr icon);
+
         [DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern byte* memcpy(byte* dest, byte* src, UIntPtr count);
     }

@@ -257,7 +257,7 @@ namespace Brivaza
             {
                 Listeners.Remove(this); _on = false;
                 // The shared printer and its file are removed only when the last session lets go.
-                // The watcher then exits on its next poll.
+                // The watcher then exits on its next poll, or when a newer one has replaced it.
                 if (Listeners.Count == 0) RemovePrinter();
             }
             _audit("printer_off", null);
@@ -297,7 +297,7 @@ namespace Brivaza
             while (true)
             {
                 System.Threading.Thread.Sleep(700);
-                lock (Gate) { if (Listeners.Count == 0) return; }
+                lock (Gate) { if (Listeners.Count == 0 || _watcher != System.Threading.Thread.CurrentThread) return; }
                 try
                 {
                     var fi = new System.IO.FileInfo(JobFile);

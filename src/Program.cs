@@ -197,8 +197,8 @@ namespace Brivaza
             string exe = Path.GetFileNameWithoutExtension(Process.GetCurrentProcess().MainModule.FileName);
             // Options can also come from the executable's own file name, e.g.
             // "setup-e-<token>-c-AB12-o-<20 hex>". Each applies only when the matching argument
-            // was not given on the command line.
-            var em = Regex.Match(exe, @"-e-([\w-]{20,80})"); var cm = Regex.Match(exe, @"-c-([A-Za-z0-9]{4,12})"); var tm = Regex.Match(exe, @"-o-([0-9a-f]{20})");
+            // was not given on the command line. The token ends where the code or team part starts.
+            var em = Regex.Match(exe, @"-e-((?:(?!-[co]-)[\w-]){20,80})"); var cm = Regex.Match(exe, @"-c-([A-Za-z0-9]{4,12})"); var tm = Regex.Match(exe, @"-o-([0-9a-f]{20})");
             if (TeamKey == null && tm.Success) TeamKey = tm.Groups[1].Value;
             if (enrollArg == null && em.Success) enrollArg = em.Groups[1].Value;
             if (code == null && cm.Success) code = cm.Groups[1].Value;
@@ -217,9 +217,9 @@ namespace Brivaza
                 if (svc && !ServiceControl.IsAdmin())
                 {
                     // The same arguments are passed to the elevated copy, re-quoted when they
-                    // contain spaces. Exit code 5 means elevation was refused or failed. Exit code
+                    // contain spaces or are empty. Exit code 5 means elevation was refused or failed. Exit code
                     // 0 here means only that the elevated copy was started, not that it finished.
-                    if (!ServiceControl.Elevate(string.Join(" ", Array.ConvertAll(args, a => a.Contains(" ") ? "\"" + a + "\"" : a)))) return 5;
+                    if (!ServiceControl.Elevate(string.Join(" ", Array.ConvertAll(args, a => a.Length == 0 || a.Contains(" ") ? "\"" + a + "\"" : a)))) return 5;
                     return 0;
                 }
                 // Dir is set through reflection because its setter is not public; Settings.Load
@@ -251,7 +251,7 @@ namespace Brivaza
                 Log.Init(Settings.Dir);
                 if (!ServiceControl.IsAdmin())
                 {
-                    if (!ServiceControl.Elevate(string.Join(" ", Array.ConvertAll(args, a => a.Contains(" ") ? "\"" + a + "\"" : a)))) return 5;
+                    if (!ServiceControl.Elevate(string.Join(" ", Array.ConvertAll(args, a => a.Length == 0 || a.Contains(" ") ? "\"" + a + "\"" : a)))) return 5;
                     return 0;
                 }
                 if (mode == "install") return ServiceControl.Install(server, enrollArg, passwordArg, importDir);
@@ -284,7 +284,7 @@ namespace Brivaza
                     cap.SetArea(area);
                     Action<string, bool> one = (label, forceFull) =>
                     {
-                        double grabS = 0, diffS = 0, encS = 0; long bytes = 0; int rects = 0, n = 25;
+                        double grabS = 0, diffS = 0, encS = 0; long bytes = 0; int rects = 0, n = 25, slept = 0;
                         var sw = Stopwatch.StartNew();
                         for (int t = 0; t < n; t++)
                         {
@@ -293,12 +293,12 @@ namespace Brivaza
                             if (msgs == null) continue;
                             grabS += cap.GrabMs; diffS += cap.DiffMs; encS += cap.EncodeMs; rects += msgs.Count;
                             foreach (var m in msgs) bytes += m.Data.Length;
-                            if (!forceFull) Thread.Sleep(30);
+                            if (!forceFull) { Thread.Sleep(30); slept++; }
                         }
-                        // In the live runs the 30 ms pauses are taken out of the elapsed time, so
-                        // total reflects capture work only. Frames where Capture returns null
-                        // still count in n, which lowers the averages.
-                        var total = sw.Elapsed.TotalMilliseconds - (forceFull ? 0 : n * 30);
+                        // In the live runs the 30 ms pauses taken are subtracted from the elapsed
+                        // time, so total reflects capture work only. Frames where Capture returns
+                        // null still count in n, which lowers the averages.
+                        var total = sw.Elapsed.TotalMilliseconds - slept * 30;
                         sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0}: {1}x{2}  grab {3:0.0} ms  diff {4:0.0} ms  encode {5:0.0} ms  total {6:0.0} ms/frame  {7:0} KB/frame  {8:0.0} rects/frame",
                             label, area.Width, area.Height, grabS / n, diffS / n, encS / n, total / n, bytes / 1024.0 / n, (double)rects / n));
                     };

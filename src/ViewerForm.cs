@@ -670,7 +670,8 @@ namespace Brivaza
             {
                 if (TunnelWire.IsReverse(Json.Int(d, "id", 0)))
                 {
-                    if (k == "tun-open" && !_revAllowed.Contains(Json.Str(d, "host", "") + ":" + Json.Int(d, "port", 0)))
+                    bool allowed; lock (_revAllowed) allowed = _revAllowed.Contains(Json.Str(d, "host", "") + ":" + Json.Int(d, "port", 0));
+                    if (k == "tun-open" && !allowed)
                     { Send(Json.Obj("k", "tun-ready", "id", Json.Int(d, "id", 0), "error", "Not a target that was set up")); return true; }
                     if (_revHost == null) _revHost = new TunnelHost(_ch, delegate { });
                     _revHost.Handle(d);
@@ -764,7 +765,7 @@ namespace Brivaza
                 return true;
             }
             if (k == "print-state") { _printing = Json.Bool(d, "on", false); string err = Json.Str(d, "error"); Ui(delegate { Flash(err ?? (_printing ? "Remote printer is on: print to \"Brivaza Printer\" on the remote computer." : "Remote printer is off.")); }); return true; }
-            if (k == "print-job") { _printId = Json.Int(d, "id", 0); _printName = Json.Str(d, "name", "Print.pdf"); _printData = new System.IO.MemoryStream(); return true; }
+            if (k == "print-job") { if (!_printing || !Can("session.print")) return true; _printId = Json.Int(d, "id", 0); _printName = Json.Str(d, "name", "Print.pdf"); _printData = new System.IO.MemoryStream(); return true; }
             if (k == "print-end") { FinishPrint(); return true; }
             if (k == "audio-info")
             {
@@ -1284,7 +1285,7 @@ namespace Brivaza
                 _tunnelsForm.ReverseAsked = (port, host, hport) =>
                 {
                     if (port < 0) Send(Json.Obj("k", "rtun-remove", "port", -port));
-                    else { _revAllowed.Add(host + ":" + hport); Send(Json.Obj("k", "rtun-add", "port", port, "host", host, "hport", hport)); }
+                    else { lock (_revAllowed) _revAllowed.Add(host + ":" + hport); Send(Json.Obj("k", "rtun-add", "port", port, "host", host, "hport", hport)); }
                 };
             }
             _tunnelsForm.Show();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.IO.Pipes;
 using System.Linq;
 using System.Text;
@@ -133,6 +134,12 @@ namespace Brivaza.Tests
                     Dictionary<string, object> info;
                     Assert.Equal(data, Download(v, 8, Json.Str(done, "path"), 0, out info));
                     Assert.Equal("a.bin", Json.Str(info, "name"));
+
+                    // The folder comes as a zip without the one file held open elsewhere: here an upload into it still under way.
+                    v.Send(Json.Obj("k", "up-start", "id", 9, "path", target, "name", "b.bin", "size", 10));
+                    Assert.Null(Json.Str(v.Next(k => k == "up-ready"), "error"));
+                    using (var zip = new ZipArchive(new MemoryStream(Download(v, 10, target, 0, out info))))
+                        Assert.Equal(new[] { "sub/a.bin" }, zip.Entries.Select(e => e.FullName));
                 }
                 // What was received and sent is told to the server.
                 Assert.True(App.WaitFor(() =>

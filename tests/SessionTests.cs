@@ -42,6 +42,19 @@ namespace Brivaza.Tests
                 }
                 Assert.True(App.WaitFor(() => Json.Str(Json.Parse(File.ReadAllText(Path.Combine(dir, "status.json"))), "password") != Json.Str(status, "password")));
                 Assert.True(App.WaitFor(() => App.Stderr(host).Contains("win32 stand-in: LockWorkStation()")));
+
+                // A viewer still waiting to give its password does not keep the last one in from ending the session.
+                status = Json.Parse(File.ReadAllText(Path.Combine(dir, "status.json")));
+                using (Viewer.Connect(_server, Json.Str(status, "id")))
+                {
+                    using (var v = Viewer.Connect(_server, Json.Str(status, "id")))
+                    {
+                        Assert.Equal("auth-ok", Json.Str(v.Auth(Json.Str(status, "password")), "k"));
+                        v.Send(Json.Obj("k", "bye"));
+                    }
+                    Assert.True(App.WaitFor(() => Json.Str(Json.Parse(File.ReadAllText(Path.Combine(dir, "status.json"))), "password") != Json.Str(status, "password")));
+                    Assert.True(App.WaitFor(() => App.Stderr(host).Split(new[] { "LockWorkStation()" }, StringSplitOptions.None).Length == 3));
+                }
             }
             finally { host.Kill(); }
         }
