@@ -61,6 +61,36 @@ namespace Brivaza.Tests
         }
 
         [Fact]
+        public void AHostStartedAsItsInstallerJoinsTheOrganisationThatTheFileNameCarries()
+        {
+            var org = _server.Call("POST", "/stand-in/org", Json.Obj("name", "Named IT", "team", Json.Obj("name", "Named IT")));
+            // The program as one file named as the console names its installer: mkbundle, so the process's own file has that name.
+            var work = App.NewDir();
+            var exe = Path.Combine(work, "setup-e-" + Json.Str(org, "enroll") + "-o-" + Json.Str(org, "teamKey"));
+            var bin = Path.GetDirectoryName(App.Exe);
+            var mk = new ProcessStartInfo("mkbundle", "--simple --deps Brivaza.exe BouncyCastle.Cryptography.dll -o \"" + exe + "\" --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config") { UseShellExecute = false, WorkingDirectory = bin, RedirectStandardOutput = true };
+            using (var p = Process.Start(mk)) { p.StandardOutput.ReadToEnd(); Assert.True(p.WaitForExit(120000)); Assert.Equal(0, p.ExitCode); }
+            File.WriteAllText(Path.Combine(work, "Brivaza.exe.config"), File.ReadAllText(Path.Combine(bin, "Brivaza.exe.config")).Replace("\"libwin32.so\"", "\"" + Path.Combine(bin, "libwin32.so") + "\""));
+            var dir = App.NewDir();
+            var run = new ProcessStartInfo(exe, "--server " + _server.Url + " --data-dir \"" + dir + "\" --headless") { UseShellExecute = false, WorkingDirectory = work, RedirectStandardError = true };
+            run.EnvironmentVariables["BRIVAZA_NO_LINK_HANDLER"] = "1";
+            using (var host = Process.Start(run))
+            {
+                host.ErrorDataReceived += delegate { };
+                host.BeginErrorReadLine();
+                try
+                {
+                    Assert.True(App.WaitFor(() => Id(dir) != null && Json.Bool(_server.Call("GET", "/stand-in/agents/" + Id(dir)), "online")));
+                    var agent = _server.Call("GET", "/stand-in/agents/" + Id(dir));
+                    Assert.Equal(Json.Str(org, "id"), Json.Str(agent, "org"));
+                    Assert.True(Json.Bool(agent, "customer"));
+                    Assert.DoesNotContain("bad_enroll", App.ReadLog(dir));      // the token went as the console made it
+                }
+                finally { host.Kill(); }
+            }
+        }
+
+        [Fact]
         public void ASupportRequestFromItsWindowComesBackWithItsNumber()
         {
             var org = _server.Call("POST", "/stand-in/org", Json.Obj("name", "Helpdesk", "team", Json.Obj("name", "Helpdesk", "requests", true)));
