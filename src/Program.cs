@@ -217,8 +217,9 @@ namespace Brivaza
                 if (svc && !ServiceControl.IsAdmin())
                 {
                     // The same arguments are passed to the elevated copy, re-quoted when they
-                    // contain spaces or are empty. Exit code 5 means elevation was refused or failed. Exit code
-                    // 0 here means only that the elevated copy was started, not that it finished.
+                    // contain spaces or are empty. Exit code 5 means elevation was refused or
+                    // failed. Exit code 0 here means only that the elevated copy was started, not
+                    // that it finished.
                     if (!ServiceControl.Elevate(string.Join(" ", Array.ConvertAll(args, a => a.Length == 0 || a.Contains(" ") ? "\"" + a + "\"" : a)))) return 5;
                     return 0;
                 }
