@@ -416,6 +416,7 @@ namespace Brivaza {
             using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create)) {
                 foreach (string file in Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories)) {
                     if (state.Cancelled) break;
+                    if (string.Equals(Path.GetFileName(file), Path.GetFileName(zipPath), StringComparison.OrdinalIgnoreCase)) continue;   // the zip being written, when this folder holds the temp folder
                     try {
                         using (var src = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
                             // The limit counts the uncompressed size of the source files, not the
@@ -423,7 +424,8 @@ namespace Brivaza {
                             total += src.Length;
                             if (total > MaxFolderBytes) throw new IOException("This folder is larger than 2 GB. Download its parts separately.");
                             var entry = archive.CreateEntry(file.Substring(root.Length).Replace('\\', '/'), System.IO.Compression.CompressionLevel.Fastest);
-                            entry.LastWriteTime = File.GetLastWriteTime(file);
+                            var written = File.GetLastWriteTime(file);
+                            entry.LastWriteTime = written.Year < 1980 || written.Year > 2107 ? new DateTime(1980, 1, 1) : written;   // what a zip can hold
                             using (var dest = entry.Open()) src.CopyTo(dest);
                         }
                     } catch (UnauthorizedAccessException) {
@@ -468,7 +470,7 @@ namespace Brivaza {
                             if (!dl.Signal.WaitOne(30000)) throw new IOException("The viewer stopped responding");
                         }
                         int read = s.Read(buf, 13, ChunkSize);
-                        if (read <= 0) break;
+                        if (read <= 0) throw new IOException("The file changed; download it again");
                         long o = position;
                         for (int i = 12; i >= 5; i--) { buf[i] = (byte)(o); o >>= 8; }
                         // Waiting on each send keeps the frames in order, and the one buffer can

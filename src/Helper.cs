@@ -36,7 +36,7 @@ sealed class HelperContext : ApplicationContext
             if (text is null) return false;
             // Text equal to what a viewer last pushed in is not sent again, otherwise the viewer's
             // own paste would echo back to every session as a new copy.
-            if (text != _clipboardFromViewer) _host.BroadcastClipboard(text);
+            if (text != _clipboardFromViewer) { _clipboardFromViewer = null; _host.BroadcastClipboard(text); }
             return true;
         }
         if (WinClip.HasFiles)

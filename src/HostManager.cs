@@ -70,7 +70,7 @@ namespace Brivaza
                 return from;
             }
         }
-        public bool HasAnyPassword => _switchPw != null || _randomPw != null || !string.IsNullOrEmpty(Settings.FixedPassword) || Settings.Passwords.Count > 0;
+        public bool HasAnyPassword => (_switchPw != null && DateTime.UtcNow < _switchUntil) || _randomPw != null || !string.IsNullOrEmpty(Settings.FixedPassword) || Settings.Passwords.Count > 0;
         public static HostManager Current;
         public Action<HostSession, string, string> SwitchOffered;
 

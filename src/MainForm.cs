@@ -795,7 +795,7 @@ namespace Brivaza
                         // keeps two sides from echoing one clipboard back and forth. Only the
                         // first matching format is sent: text wins over files, and files win over
                         // an image.
-                        if (text != _clipboardFromViewer) _host.BroadcastClipboard(text);
+                        if (text != _clipboardFromViewer) { _clipboardFromViewer = null; _host.BroadcastClipboard(text); }
                     }
                     else if (Clipboard.ContainsFileDropList())
                     {

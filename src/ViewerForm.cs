@@ -247,7 +247,7 @@ namespace Brivaza
             _screens.SelectedIndexChanged += delegate
             {
                 var item = _screens.SelectedItem as ScreenItem;
-                if (item != null && !_fillingScreens) { Send(Json.Obj("k", "screen", "id", item.Id)); _canvas.Focus(); }
+                if (item != null && !_fillingScreens) { Send(Json.Obj("k", "screen", "id", item.Id)); if (_canResolution && Can("session.control")) Send(Json.Obj("k", "modes", "screen", item.Id)); _canvas.Focus(); }
             };
             _quality.SelectedIndexChanged += delegate
             {
@@ -872,7 +872,7 @@ namespace Brivaza
             if (k == "screens") Ui(delegate { FillScreens(d); });
             if (k == "cursor") Ui(delegate { SetRemoteCursor(d); });
             if (k == "notice") { string t = Json.Str(d, "text", ""); Ui(delegate { _canvas.Notice = t; _canvas.Invalidate(); }); }
-            if (k == "clip") { string text = Json.Str(d, "text"); if (text != null && Can("session.clipboard")) { _lastClipReceived = text; Ui(delegate { try { Clipboard.SetText(text); } catch { } }); } }
+            if (k == "clip") { string text = Json.Str(d, "text"); if (text != null && Can("session.clipboard")) { _lastClipReceived = text; _lastClipSent = null; Ui(delegate { try { Clipboard.SetText(text); } catch { } }); } }
             if (k == "chat") { string from = Json.Str(d, "from", "Remote user"), t = Json.Str(d, "text", ""); Ui(delegate { EnsureChat(); _chat.AddLine(from, t); }); }
             return true;
         }
@@ -1063,7 +1063,7 @@ namespace Brivaza
                 string text = Clipboard.GetText();
                 if (text.Length > 2_000_000) return;
                 if (!force && (text == _lastClipSent || text == _lastClipReceived)) return;
-                _lastClipSent = text;       // set before sending, so the clipboard change it causes is not sent again
+                _lastClipSent = text; _lastClipReceived = null;     // set before sending, so the clipboard change it causes is not sent again
                 Send(Json.Obj("k", "clip", "text", text));
             }
             catch { }

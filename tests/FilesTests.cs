@@ -135,11 +135,23 @@ namespace Brivaza.Tests
                     Assert.Equal(data, Download(v, 8, Json.Str(done, "path"), 0, out info));
                     Assert.Equal("a.bin", Json.Str(info, "name"));
 
-                    // The folder comes as a zip without the one file held open elsewhere: here an upload into it still under way.
+                    // The folder comes as a zip without the one file held open elsewhere (here an upload into it still under
+                    // way), and with a file dated before zips have dates.
+                    File.SetLastWriteTime(Json.Str(done, "path"), new DateTime(1975, 5, 1));
                     v.Send(Json.Obj("k", "up-start", "id", 9, "path", target, "name", "b.bin", "size", 10));
                     Assert.Null(Json.Str(v.Next(k => k == "up-ready"), "error"));
                     using (var zip = new ZipArchive(new MemoryStream(Download(v, 10, target, 0, out info))))
                         Assert.Equal(new[] { "sub/a.bin" }, zip.Entries.Select(e => e.FullName));
+
+                    // A file that shrinks while it goes ends with an error, not as a shorter success.
+                    var log = Path.Combine(target, "live.log");
+                    File.WriteAllBytes(log, Random(10 * Chunk));
+                    v.Send(Json.Obj("k", "down-start", "id", 11, "path", log));
+                    Assert.NotNull(v.Next(k => k == "down-info"));
+                    Assert.Null(v.Next(k => k == "down-end", 2));       // the first eight chunks wait for their acknowledgement
+                    File.WriteAllBytes(log, new byte[1]);
+                    v.Send(Json.Obj("k", "down-ack", "id", 11, "received", 8L * Chunk));
+                    Assert.Equal("The file changed; download it again", Json.Str(v.Next(k => k == "down-end"), "error"));
                 }
                 // What was received and sent is told to the server.
                 Assert.True(App.WaitFor(() =>
