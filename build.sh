@@ -1,11 +1,11 @@
 #!/usr/bin/env bash
-# Installs what is missing (Mono, Xvfb, gcc, the X headers the Windows stand-in needs, xdotool and
-# xclip for the tests, fonts from Debian), then builds Brivaza.exe, the tests and both stand-ins
-# (stubs/server, stubs/win32).
+# Installs what is missing (Mono with its mkbundle, Xvfb, gcc, the X headers the Windows stand-in
+# needs, xdotool and xclip for the tests, fonts from Debian), then builds Brivaza.exe, the tests and
+# both stand-ins (stubs/server, stubs/win32).
 set -e
 top=$(cd "$(dirname "$0")" && pwd)
 need=()
-command -v mono >/dev/null || need+=(mono-devel)
+command -v mono >/dev/null && command -v mkbundle >/dev/null || need+=(mono-devel)
 command -v Xvfb >/dev/null || need+=(xvfb)
 command -v gcc >/dev/null || need+=(gcc)
 [ -e /usr/include/X11/extensions/record.h ] || need+=(libx11-dev libxtst-dev)
