@@ -86,7 +86,7 @@ namespace Brivaza.Tests
                     Assert.True(Json.Bool(agent, "customer"));
                     Assert.DoesNotContain("bad_enroll", App.ReadLog(dir));      // the token went as the console made it
                 }
-                finally { host.Kill(); }
+                finally { host.Kill(); File.Delete(exe); }
             }
         }
 
