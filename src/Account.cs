@@ -126,7 +126,7 @@ namespace Brivaza
             var url = s.Server.TrimEnd('/') + path;
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.Method = method; req.Timeout = 15000;
-            req.UserAgent = "Brivaza/0.40.2";
+            req.UserAgent = Program.Brand + "/" + Program.Version;
             // Passing "" instead of null sends the request with no Authorization header even when
             // a saved token exists; sign-in and registration rely on this.
             token = token ?? s.AccountToken;

@@ -24,7 +24,7 @@ namespace Brivaza {
         public const int MaxFiles = 500;
         private const int Chunk = 256 * 1024;
         private const int Window = 8;                 // chunks that may be on their way unconfirmed
-        public const int MaxImageBytes = 5242880;
+        public const int MaxImageBytes = 5 * 1024 * 1024;
 
         private sealed class X {
             public bool Up;
@@ -131,7 +131,7 @@ namespace Brivaza {
                         "name", Path.GetFileName(local), "size", x.Size)).ConfigureAwait(false);
                     var ready = await x.Ready.Task.ConfigureAwait(false);
                     if (Json.Str(ready, "error", null) != null) return Json.Str(ready, "error", null);
-                    var buf = new byte[Chunk + 13]; buf[0] = 3;
+                    var buf = new byte[Chunk + 13]; buf[0] = SecureChannel.TypeFile;
                     // The id takes bytes 1 to 4, big-endian; byte 0 marks the message as a chunk.
                     buf[1] = (byte)(id >> 24); buf[2] = (byte)(id >> 16); buf[3] = (byte)(id >> 8); buf[4] = (byte)id;
                     long sent = 0;

@@ -460,7 +460,7 @@ namespace Brivaza {
                     byte[] buf = new byte[13 + ChunkSize];
                     // The kind byte and the id are written once. Only the offset bytes change from
                     // frame to frame.
-                    buf[0] = 3; buf[1] = (byte)(id >> 24); buf[2] = (byte)(id >> 16); buf[3] = (byte)(id >> 8); buf[4] = (byte)id;
+                    buf[0] = SecureChannel.TypeFile; buf[1] = (byte)(id >> 24); buf[2] = (byte)(id >> 16); buf[3] = (byte)(id >> 8); buf[4] = (byte)id;
                     long position = offset;
                     while (position < size && !dl.Cancelled) {
                         // At most Window frames sent and yet unacknowledged

@@ -101,7 +101,7 @@ namespace Brivaza
                     // The password is PBKDF2-hashed with the settings salt and 100000 iterations,
                     // the same hashing used for --set-password and --settings-password. Only the
                     // Base64 hash is stored, under the given name.
-                    pending.Add(s => { var salt = Convert.FromBase64String(s.Salt); s.Passwords[n] = Convert.ToBase64String(Crypto.Pbkdf2(pw, salt, 100000)); });
+                    pending.Add(s => { var salt = Convert.FromBase64String(s.Salt); s.Passwords[n] = Convert.ToBase64String(Crypto.Pbkdf2(pw, salt, HostManager.Iterations)); });
                 }
                 else if (a == "--remove-password" && i + 1 < args.Length)
                 {
@@ -172,7 +172,7 @@ namespace Brivaza
                         // "none" or an empty value removes the settings password.
                         if (v == "none" || v.Length == 0) { s.SettingsPassword = null; return; }
                         if (string.IsNullOrEmpty(s.Salt)) s.Salt = Convert.ToBase64String(Crypto.RandomBytes(16));
-                        s.SettingsPassword = Convert.ToBase64String(Crypto.Pbkdf2(v, Convert.FromBase64String(s.Salt), 100000));
+                        s.SettingsPassword = Convert.ToBase64String(Crypto.Pbkdf2(v, Convert.FromBase64String(s.Salt), HostManager.Iterations));
                     });
                 }
                 else if (a == "--check-password" && i + 1 < args.Length)
@@ -231,7 +231,7 @@ namespace Brivaza
                 var s = Settings.Load(svc);
                 if (string.IsNullOrEmpty(s.Salt)) s.Salt = Convert.ToBase64String(Crypto.RandomBytes(16));
                 if (server != null) s.Server = server.TrimEnd('/');
-                if (passwordArg != null) { var salt = Convert.FromBase64String(s.Salt); s.FixedPassword = Convert.ToBase64String(Crypto.Pbkdf2(passwordArg, salt, 100000)); }
+                if (passwordArg != null) { var salt = Convert.FromBase64String(s.Salt); s.FixedPassword = Convert.ToBase64String(Crypto.Pbkdf2(passwordArg, salt, HostManager.Iterations)); }
                 // The salt is filled in above before the queued changes run, because
                 // --add-password and --settings-password hash against it, and
                 // Convert.FromBase64String of a null salt would throw.

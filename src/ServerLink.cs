@@ -59,7 +59,7 @@ namespace Brivaza {
               "name", string.IsNullOrEmpty(_settings.DisplayName) ? Environment.MachineName : _settings.DisplayName,
               "hostname", Environment.MachineName,
               "os", SystemInfo.OsName(), "osUser", SystemInfo.LoggedOnUser(),
-              "version", "0.40.2",
+              "version", Program.Version,
               "mode", Mode));
           // The stored identity is sent only when both the id and the key are present.
           if (_settings.DeviceId != null && _settings.DeviceKey != null) {

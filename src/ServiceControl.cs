@@ -118,7 +118,7 @@ namespace Brivaza
                 if (enroll != null) s.EnrollToken = enroll;
                 if (string.IsNullOrEmpty(s.Salt)) s.Salt = Convert.ToBase64String(Crypto.RandomBytes(16));
                 // Hashed as --set-password does, against the settings' salt.
-                if (password != null) s.FixedPassword = Convert.ToBase64String(Crypto.Pbkdf2(password, Convert.FromBase64String(s.Salt), 100000));
+                if (password != null) s.FixedPassword = Convert.ToBase64String(Crypto.Pbkdf2(password, Convert.FromBase64String(s.Salt), HostManager.Iterations));
                 s.Save(true);
             }
             catch (Exception e) { Log.Error("install: settings not written", e); return 2; }

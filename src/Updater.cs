@@ -102,7 +102,7 @@ namespace Brivaza
 
                 string version = Json.Str(latest, "version", "");
                 string sha256 = Json.Str(latest, "sha256", "").ToLowerInvariant();
-                if (!Newer(version, "0.40.2") || sha256.Length != 64) return;
+                if (!Newer(version, Program.Version) || sha256.Length != 64) return;
 
                 // --- a build is waiting
                 string exe = ExePath;

@@ -581,21 +581,21 @@ namespace Brivaza
             {
                 var b = await _ch.Receive();
                 if (b == null) break;
-                if (b[0] == 2) OnVideo(b);
-                else if (b[0] == 3)
+                if (b[0] == SecureChannel.TypeVideo) OnVideo(b);
+                else if (b[0] == SecureChannel.TypeFile)
                 {
-                    if (b.Length >= 13 && ClipFiles.Mine(((b[1] << 24) | (b[2] << 16) | (b[3] << 8) | b[4])))
+                    if (b.Length >= 13 && ClipFiles.Mine((b[1] << 24) | (b[2] << 16) | (b[3] << 8) | b[4]))
                     { var cf = _clipFiles; if (cf != null) cf.OnChunk(b); }     // the chunk's id tells which feature it is for
                     else { var f = _filesForm; if (f != null) f.OnChunk(b); }
                 }
-                else if (b[0] == 5)
+                else if (b[0] == TunnelWire.Type)
                 {
                     if (b.Length >= 5 && TunnelWire.IsReverse(TunnelWire.Id(b))) { var r = _revHost; if (r != null) r.OnData(b); }
                     else { var t = _tunnelClient; if (t != null) t.OnData(b); }
                 }
-                else if (b[0] == 6) OnPrintData(b);
-                else if (b[0] == 4) { var p = _player; if (p != null && _soundOn) p.Play(b); }
-                else if (b[0] == 1)
+                else if (b[0] == RemotePrinter.PacketType) OnPrintData(b);
+                else if (b[0] == SecureChannel.TypeAudio) { var p = _player; if (p != null && _soundOn) p.Play(b); }
+                else if (b[0] == SecureChannel.TypeJson)
                 {
                     var d = Json.Parse(Encoding.UTF8.GetString(b, 1, b.Length - 1));
                     if (d != null && !OnMessage(d)) return false;
@@ -620,7 +620,7 @@ namespace Brivaza
             {
                 _sentPassword = password;
                 byte[] key = Crypto.Pbkdf2(password ?? "", Convert.FromBase64String(Json.Str(_hello, "salt")),
-                    Json.Int(_hello, "iter", 100000));
+                    Json.Int(_hello, "iter", HostManager.Iterations));
                 auth["proof"] = Convert.ToBase64String(Crypto.Hmac(key, _transcript));
                 if (!string.IsNullOrEmpty(code)) auth["totp"] = code;
             }
@@ -640,7 +640,7 @@ namespace Brivaza
                 if (Can("session.clipboard")) try
                 {
                     string b64 = Json.Str(d, "png", "");
-                    if (b64.Length > 0 && b64.Length <= (5L << 20) * 4 / 3 + 8)   // base64 of at most 5 MiB
+                    if (b64.Length > 0 && b64.Length <= ClipFiles.MaxImageBytes * 4L / 3 + 8)   // base64 of at most 5 MiB
                     {
                         string header = ClipFiles.SetImage(Convert.FromBase64String(b64));
                         if (header != null)
@@ -1038,7 +1038,7 @@ namespace Brivaza
                     {
                         long total;
                         var all = ClipFiles.Expand(paths, out total);
-                        if (!force && (total > (20L << 20) || all.Count > 50))
+                        if (!force && (total > ClipFiles.AutoSendLimit || all.Count > 50))
                         {
                             Ui(delegate { Flash(all.Count + " copied files are not sent by themselves (too large). Press \"Send clipboard\" to send them."); });
                             return;
