@@ -5,7 +5,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -90,7 +89,7 @@ namespace Brivaza
         private bool _printing, _canPrint;
         private int _printId;
         private string _printName;
-        private System.IO.MemoryStream _printData;
+        private MemoryStream _printData;
         private FlowLayoutPanel _flow;
         private bool _fitting;
         private Label _barHandle;
@@ -240,7 +239,7 @@ namespace Brivaza
                 if (ch != null)
                 {
                     if (_authenticated) ch.SendJson(Json.Obj("k", "bye"));
-                    System.Threading.Tasks.Task.Run(async () => await ch.Raw.CloseGracefully());
+                    Task.Run(async () => await ch.Raw.CloseGracefully());
                 }
             };
 
@@ -292,13 +291,13 @@ namespace Brivaza
             if (data == null) return;
             try
             {
-                string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Brivaza prints");
-                System.IO.Directory.CreateDirectory(dir);
-                string safe = string.Join("_", (_printName ?? "Print.pdf").Split(System.IO.Path.GetInvalidFileNameChars()));
-                if (!string.Equals(System.IO.Path.GetExtension(safe), ".pdf", StringComparison.OrdinalIgnoreCase))
+                string dir = Path.Combine(Path.GetTempPath(), "Brivaza prints");
+                Directory.CreateDirectory(dir);
+                string safe = string.Join("_", (_printName ?? "Print.pdf").Split(Path.GetInvalidFileNameChars()));
+                if (!string.Equals(Path.GetExtension(safe), ".pdf", StringComparison.OrdinalIgnoreCase))
                     safe += ".pdf";                         // a print job is a PDF and is opened as one
-                string file = System.IO.Path.Combine(dir, safe);
-                System.IO.File.WriteAllBytes(file, data.ToArray());
+                string file = Path.Combine(dir, safe);
+                File.WriteAllBytes(file, data.ToArray());
                 Ui(delegate
                 {
                     Flash("A print job arrived and is opening: " + safe);
@@ -513,8 +512,8 @@ namespace Brivaza
             request.ContentType = "application/json";
             request.Timeout = 15000;
             if (!string.IsNullOrEmpty(_settings.AccountToken)) request.Headers["Authorization"] = "Bearer " + _settings.AccountToken;
-            byte[] body2 = Encoding.UTF8.GetBytes(Json.Write(body));
-            using (var s = request.GetRequestStream()) s.Write(body2, 0, body2.Length);
+            byte[] payload = Encoding.UTF8.GetBytes(Json.Write(body));
+            using (var s = request.GetRequestStream()) s.Write(payload, 0, payload.Length);
             try
             {
                 using (var response = (HttpWebResponse)request.GetResponse())
@@ -680,12 +679,12 @@ namespace Brivaza
             }
             if (k == "rtun-r")
             {
-                int port2 = Json.Int(d, "port", 0);
+                int port = Json.Int(d, "port", 0);
                 string target = Json.Str(d, "target"), err = Json.Str(d, "error");
                 Ui(delegate
                 {
                     var f = _tunnelsForm;
-                    if (f != null && !f.IsDisposed) f.ReverseResult(port2, target, err);
+                    if (f != null && !f.IsDisposed) f.ReverseResult(port, target, err);
                     else if (err != null) Flash(err);
                 });
                 return true;
@@ -729,7 +728,7 @@ namespace Brivaza
                     {
                         var pair = o as System.Collections.IEnumerable;
                         if (pair == null) continue;
-                        var nums = new System.Collections.Generic.List<int>();
+                        var nums = new List<int>();
                         foreach (object x in pair) nums.Add(Convert.ToInt32(x));
                         if (nums.Count == 2) list.Add(new Size(nums[0], nums[1]));
                     }
@@ -740,7 +739,7 @@ namespace Brivaza
                 _modeNow = Size.Empty;
                 if (d.TryGetValue("current", out cur) && cur is System.Collections.IEnumerable)
                 {
-                    var nums = new System.Collections.Generic.List<int>();
+                    var nums = new List<int>();
                     foreach (object x in (System.Collections.IEnumerable)cur) nums.Add(Convert.ToInt32(x));
                     if (nums.Count == 2) _modeNow = new Size(nums[0], nums[1]);
                 }
@@ -760,12 +759,12 @@ namespace Brivaza
                     _awake ? "Kept awake" : null,
                     _blockInput ? "Remote keyboard and mouse blocked" : null,
                     _privacy ? "Privacy screen on" : null
-                }.Where(delegate (string x) { return x != null; }));
+                }.Where(x => x != null));
                 Ui(delegate { Flash(text.Length == 0 ? "Back to normal" : text); });
                 return true;
             }
             if (k == "print-state") { _printing = Json.Bool(d, "on", false); string err = Json.Str(d, "error"); Ui(delegate { Flash(err ?? (_printing ? "Remote printer is on: print to \"Brivaza Printer\" on the remote computer." : "Remote printer is off.")); }); return true; }
-            if (k == "print-job") { if (!_printing || !Can("session.print")) return true; _printId = Json.Int(d, "id", 0); _printName = Json.Str(d, "name", "Print.pdf"); _printData = new System.IO.MemoryStream(); return true; }
+            if (k == "print-job") { if (!_printing || !Can("session.print")) return true; _printId = Json.Int(d, "id", 0); _printName = Json.Str(d, "name", "Print.pdf"); _printData = new MemoryStream(); return true; }
             if (k == "print-end") { FinishPrint(); return true; }
             if (k == "audio-info")
             {
@@ -863,8 +862,8 @@ namespace Brivaza
             }
             if (k == "bye")
             {
-                string reason2 = Json.Str(d, "reason");
-                Ended(string.IsNullOrEmpty(reason2) ? "The remote computer ended the session." : "Session ended: " + reason2);
+                string reason = Json.Str(d, "reason");
+                Ended(string.IsNullOrEmpty(reason) ? "The remote computer ended the session." : "Session ended: " + reason);
                 return false;
             }
             if (k == "p2p") { var link = _directLink; if (link != null) link.Start(Json.Strings(d, "c")); }
@@ -944,8 +943,7 @@ namespace Brivaza
             }
             _ch.SendJson(Json.Obj("k", "ack", "seq", seq));
             System.Threading.Interlocked.Increment(ref _frames);
-            var damage = dirty;
-            Ui(delegate { _canvas.InvalidateRemote(damage); });
+            Ui(delegate { _canvas.InvalidateRemote(dirty); });
         }
 
         internal Size RemoteSize
@@ -953,7 +951,7 @@ namespace Brivaza
             get { lock (_frameLock) return _frame == null ? Size.Empty : _frame.Size; }
         }
 
-        internal void Paint(Graphics g, Rectangle dest, Rectangle clip)
+        internal void PaintFrame(Graphics g, Rectangle dest, Rectangle clip)
         {
             lock (_frameLock)
             {
@@ -1262,7 +1260,7 @@ namespace Brivaza
                 {
                     string now;
                     lock (_tunnelClient.Forwards)
-                        now = string.Join(";", System.Linq.Enumerable.Select(_tunnelClient.Forwards,
+                        now = string.Join(";", _tunnelClient.Forwards.Select(
                             f => f.LocalPort + "|" + f.Host + "|" + f.Port));
                     string old;
                     _settings.SavedForwards.TryGetValue(_deviceId, out old);
@@ -1357,7 +1355,7 @@ namespace Brivaza
             if (nCode >= 0 && InputActive && _canvas.Focused && !_gate.Visible)
             {
                 var info = (KBDLLHOOKSTRUCT)System.Runtime.InteropServices.Marshal.PtrToStructure(lParam, typeof(KBDLLHOOKSTRUCT));
-                if ((IntPtr)info.dwExtraInfo != InputInjector.Signature)    // those are our own injected ones, not the user
+                if (info.dwExtraInfo != InputInjector.Signature)    // those are our own injected ones, not the user
                 {
                     int message = wParam.ToInt32();
                     bool down = message == 0x0100 || message == 0x0104;
@@ -1435,7 +1433,7 @@ namespace Brivaza
             {
                 e.Graphics.Clear(BackColor);
                 Rectangle dest = Dest();
-                if (!dest.IsEmpty) _owner.Paint(e.Graphics, dest, e.ClipRectangle);
+                if (!dest.IsEmpty) _owner.PaintFrame(e.Graphics, dest, e.ClipRectangle);
                 if (!string.IsNullOrEmpty(Notice))
                 {
                     using (var f = Theme.Ui(10f))
