@@ -258,7 +258,7 @@ namespace Brivaza
     /// <summary>Sign in to your Brivaza account, with a second factor where the account has one.</summary>
     internal sealed class AccountForm : ThemedForm
     {
-        private readonly Settings _s;
+        private readonly Settings _settings;
         private readonly TextBox _name, _company, _email, _password, _code;
         private readonly Label _title, _lead, _note;
         private readonly Label _lName, _lCompany, _lCode, _lEmail, _lPassword;
@@ -269,7 +269,7 @@ namespace Brivaza
 
         public AccountForm(Settings s, Icon icon)
         {
-            _s = s;
+            _settings = s;
             Text = "Brivaza account"; Icon = icon;
             Font = Theme.Ui(9.75f); BackColor = Theme.Surface;
             ClientSize = new Size(420, 470);
@@ -313,18 +313,18 @@ namespace Brivaza
             {
                 // Switching mode drops any pending second-factor token, so the next submit starts
                 // again from the password.
-                _signup = !_signup; _pendingToken = null; Layout2();
+                _signup = !_signup; _pendingToken = null; ApplyMode();
             };
             _forgot.LinkClicked += delegate { Open("/forgot.html"); };
             AcceptButton = _go;
 
             _email.Text = s.AccountEmail ?? "";
-            Layout2();
+            ApplyMode();
         }
 
-        void Open(string path) { try { System.Diagnostics.Process.Start(_s.Server.TrimEnd('/') + path); } catch { } }
+        void Open(string path) { try { System.Diagnostics.Process.Start(_settings.Server.TrimEnd('/') + path); } catch { } }
 
-        void Layout2()
+        void ApplyMode()
         {
             // A pending token means the password step passed and only the second factor remains;
             // the whole layout follows from this flag.
@@ -390,7 +390,7 @@ namespace Brivaza
                 {
                     if (_pendingToken != null)
                     {
-                        Account.Call(_s, "POST", "/api/auth/mfa",
+                        Account.Call(_settings, "POST", "/api/auth/mfa",
                             Json.Obj("code", code), _pendingToken);
                         // The token from the password step becomes the real login only after the
                         // server accepts the code.
@@ -400,14 +400,14 @@ namespace Brivaza
 
                     if (_signup)
                     {
-                        var made = Account.Call(_s, "POST", "/api/auth/register",
+                        var made = Account.Call(_settings, "POST", "/api/auth/register",
                             Json.Obj("name", name, "company", company, "email", email, "password", pass), "");
                         // A registration waiting on email confirmation stops here, with no login
                         // attempted.
                         if (Json.Bool(made, "verificationPending", false)) { sent = email; return; }
                     }
 
-                    var r = Account.Call(_s, "POST", "/api/auth/login",
+                    var r = Account.Call(_settings, "POST", "/api/auth/login",
                         Json.Obj("email", email, "password", pass, "client", "desktop"), "");
                     token = Json.Str(r, "token", null);
                     needCode = Json.Bool(r, "mfaRequired", false);
@@ -427,18 +427,18 @@ namespace Brivaza
             {
                 // The account exists but is not confirmed: say so and stop here,
                 // rather than signing in to an account that cannot yet be used.
-                _signup = false; Layout2(); _email.Text = sent; _password.Text = "";
+                _signup = false; ApplyMode(); _email.Text = sent; _password.Text = "";
                 _note.ForeColor = Theme.Good;
                 _note.Text = "Almost done: we sent a link to " + sent + ". Open it to confirm your address, then sign in here.";
                 return;
             }
 
             // The token is held back, not saved, until the code step completes.
-            if (needCode) { _pendingToken = token; Layout2(); return; }
+            if (needCode) { _pendingToken = token; ApplyMode(); return; }
 
             // The token is saved before Refresh so the status check runs as the signed-in user.
-            _s.AccountToken = token; _s.AccountEmail = email; _s.Save(false);
-            Account.Refresh(_s);
+            _settings.AccountToken = token; _settings.AccountEmail = email; _settings.Save(false);
+            Account.Refresh(_settings);
             DialogResult = DialogResult.OK;
             Close();
         }

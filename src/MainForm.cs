@@ -37,7 +37,9 @@ namespace Brivaza
         FlowLayoutPanel _savedList;
         bool _installAsking;
 
-        public static int OpenOptionsTab = -1;public MainForm(Settings settings, ServerLink link, HostManager host, RemoteActions actions)
+        public static int OpenOptionsTab = -1;
+
+        public MainForm(Settings settings, ServerLink link, HostManager host, RemoteActions actions)
         {
             _settings = settings;
             _link = link;
@@ -340,15 +342,18 @@ namespace Brivaza
             };
             _target.TextChanged += delegate { FormatTarget(); };
 
-            _link.Changed += delegate { Ui(Refresh2); };
-            _host.PasswordChanged += delegate { Ui(Refresh2); };
-            if (Program.Updater != null) Program.Updater.Changed += delegate { Ui(Refresh2); };
+            _link.Changed += delegate { Ui(RefreshStatus); };
+            _host.PasswordChanged += delegate { Ui(RefreshStatus); };
+            if (Program.Updater != null) Program.Updater.Changed += delegate { Ui(RefreshStatus); };
             _host.SessionsChanged += delegate { Ui(RefreshSessions); };
             _host.ChatReceived += delegate(HostSession sess, string from, string text) { Ui(delegate { EnsureChat(); _chat.AddLine(from, text); }); };
             _host.ClipboardFromViewer += delegate(string text)
             {
                 Ui(delegate
                 {
+                    // Text setting the local clipboard is recorded before the clipboard is written,
+                    // so the WM_CLIPBOARDUPDATE that the write itself raises can be told apart from
+                    // a local copy and is not sent straight back to the viewers.
                     _clipboardFromViewer = text;
                     try { Clipboard.SetText(text); }
                     catch { }
@@ -442,7 +447,7 @@ namespace Brivaza
                     _teamLink.Text = prefix + "Request support";
                     // Only the "Request support" words are clickable. The range starts after the
                     // prefix, so with an empty team name it begins at 0.
-                    _teamLink.LinkArea = new System.Windows.Forms.LinkArea(prefix.Length, "Request support".Length);
+                    _teamLink.LinkArea = new LinkArea(prefix.Length, "Request support".Length);
                 });
             };
 
@@ -451,11 +456,8 @@ namespace Brivaza
                 // The clipboard listener needs a window handle, so it is registered in Load. It is
                 // removed in OnClosing while the handle is still valid.
                 AddClipboardFormatListener(Handle);
-                Refresh2();
+                RefreshStatus();
                 RefreshSessions();
-                // Text setting the local clipboard is recorded before the clipboard is written, so
-                // the WM_CLIPBOARDUPDATE that the write itself raises can be told apart from a
-                // local copy and is not sent straight back to the viewers.
                 _link.Start();
                 Account.Refresh(_settings);
             };
@@ -566,7 +568,7 @@ namespace Brivaza
             _accountLabel.ForeColor = Account.Known && !Account.Covered && Account.Limit > 0 && Account.Used >= Account.Limit ? Theme.Bad : Theme.Muted;
             _accountLink.Text = Account.Email != null ? "Account" : "Sign in";
         }
-        void Refresh2()
+        void RefreshStatus()
         {
             _id.Text = string.IsNullOrEmpty(_settings.DeviceId) ? "··· ··· ···" : FormatId(_settings.DeviceId);
             _pw.Text = _host.RandomPassword ?? "(disabled)";
@@ -603,7 +605,7 @@ namespace Brivaza
             _sessionList.ResumeLayout();
             _sessionsLabel.Text = sessions.Count == 0 ? "Nobody is connected" : sessions.Count + " connected";
             _sessionsLabel.ForeColor = sessions.Count == 0 ? Theme.Muted : Theme.Bad;
-            // Both this method and Refresh2 write the tray text, so whichever runs last decides
+            // Both this method and RefreshStatus write the tray text, so whichever runs last decides
             // what is shown.
             _tray.Text = sessions.Count == 0 ? "Brivaza" : "Brivaza: " + sessions.Count + " connected";
         }
@@ -664,7 +666,7 @@ namespace Brivaza
                     // The dialog can change AskBeforeConnect, so the checkbox is synced. The guard
                     // in CheckedChanged stops this from asking to unlock again.
                     _ask.Checked = _settings.AskBeforeConnect;
-                    Refresh2();
+                    RefreshStatus();
                 }
             }
         }

@@ -91,13 +91,13 @@ namespace Brivaza
                 // MeetingChanged can fire on another thread, so the update is marshalled to the UI
                 // thread. BeginInvoke throws if the handle is gone while closing, and that is
                 // ignored.
-                try { BeginInvoke((Action)Show2); } catch { }
+                try { BeginInvoke((Action)ShowState); } catch { }
             };
             _host.MeetingChanged += changed;
             // Unhooking on close stops the host from keeping a closed form alive and calling into
             // it.
             FormClosed += (s, e) => _host.MeetingChanged -= changed;
-            Show2();
+            ShowState();
         }
 
         void Fill()
@@ -135,7 +135,7 @@ namespace Brivaza
             _filling = false;
         }
 
-        void Show2()
+        void ShowState()
         {
             bool on = _host.Presenting;
             _key.Enabled = !on;

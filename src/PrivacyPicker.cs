@@ -10,7 +10,7 @@ namespace Brivaza
     // named ones and pick between them next time.
     internal sealed class PrivacyPicker : ThemedForm
     {
-        readonly Settings _s;
+        readonly Settings _settings;
         readonly ListBox _list;
         readonly TextBox _url, _name;
         readonly Label _note;
@@ -28,7 +28,7 @@ namespace Brivaza
 
         public PrivacyPicker(Settings s, Icon icon)
         {
-            _s = s;
+            _settings = s;
             Text = "Privacy screen"; Icon = icon;
             Font = Theme.Ui(9.75f); BackColor = Theme.Surface;
             ClientSize = new Size(480, 430);
@@ -58,14 +58,14 @@ namespace Brivaza
                 if (_list.SelectedIndex < 0) return;
                 // The list rows are filled in the same order as PrivacyMedia, so the row index is
                 // also the settings index.
-                var e = Split(_s.PrivacyMedia[_list.SelectedIndex]);
+                var e = Split(_settings.PrivacyMedia[_list.SelectedIndex]);
                 _url.Text = e.Value; _name.Text = e.Key;
             };
             _list.DoubleClick += (a, b) => Choose();
             remove.Click += (a, b) =>
             {
                 int i = _list.SelectedIndex; if (i < 0) return;
-                _s.PrivacyMedia.RemoveAt(i); _s.Save();
+                _settings.PrivacyMedia.RemoveAt(i); _settings.Save();
                 Fill(); _url.Text = ""; _name.Text = "";
             };
             go.Click += (a, b) => Choose();
@@ -75,7 +75,7 @@ namespace Brivaza
         void Fill()
         {
             _list.Items.Clear();
-            foreach (string e in _s.PrivacyMedia) _list.Items.Add(Split(e).Key);
+            foreach (string e in _settings.PrivacyMedia) _list.Items.Add(Split(e).Key);
         }
 
         void Choose()
@@ -92,10 +92,10 @@ namespace Brivaza
             {
                 // A name already saved, in any letter case, is replaced. The newest entry goes
                 // first, and the list is cut to 50 entries.
-                _s.PrivacyMedia.RemoveAll(e => string.Equals(Split(e).Key, name, StringComparison.OrdinalIgnoreCase));
-                _s.PrivacyMedia.Insert(0, name + "\t" + url);
-                if (_s.PrivacyMedia.Count > 50) _s.PrivacyMedia.RemoveRange(50, _s.PrivacyMedia.Count - 50);
-                _s.Save();
+                _settings.PrivacyMedia.RemoveAll(e => string.Equals(Split(e).Key, name, StringComparison.OrdinalIgnoreCase));
+                _settings.PrivacyMedia.Insert(0, name + "\t" + url);
+                if (_settings.PrivacyMedia.Count > 50) _settings.PrivacyMedia.RemoveRange(50, _settings.PrivacyMedia.Count - 50);
+                _settings.Save();
             }
             ChosenUrl = url;
             DialogResult = DialogResult.OK;
