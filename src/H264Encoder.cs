@@ -67,24 +67,29 @@ namespace Brivaza
         [ComImport, Guid("2cd2d921-c447-44a7-a13c-4adabfc247e3"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IMFAttributes
         {
-            void a1(); void a2(); void a3(); void a4(); void a5();
-            void a6(); void a7(); void a8(); void a9(); void a10();
+            void GetItem(); void GetItemType(); void CompareItem(); void Compare();
+            void GetUINT32(); void GetUINT64(); void GetDouble(); void GetGUID();
+            void GetStringLength(); void GetString();
             [PreserveSig] int GetAllocatedString(ref Guid key,
                 [MarshalAs(UnmanagedType.LPWStr)] out string value, out int length);
-            void a12(); void a13(); void a14(); void a15(); void a16(); void a17(); void a18();
+            void GetBlobSize(); void GetBlob(); void GetAllocatedBlob(); void GetUnknown();
+            void SetItem(); void DeleteItem(); void DeleteAllItems();
             [PreserveSig] int SetUINT32(ref Guid key, int value);
         }
 
         [ComImport, Guid("7FEE9E9A-4A89-47a6-899C-B6A53A70FB67"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IMFActivate
         {
-            void a1(); void a2(); void a3(); void a4(); void a5();
-            void a6(); void a7(); void a8(); void a9(); void a10();
+            void GetItem(); void GetItemType(); void CompareItem(); void Compare();
+            void GetUINT32(); void GetUINT64(); void GetDouble(); void GetGUID();
+            void GetStringLength(); void GetString();
             [PreserveSig] int GetAllocatedString(ref Guid key,
                 [MarshalAs(UnmanagedType.LPWStr)] out string value, out int length);
-            void a12(); void a13(); void a14(); void a15(); void a16(); void a17(); void a18(); void a19();
-            void a20(); void a21(); void a22(); void a23(); void a24(); void a25(); void a26(); void a27();
-            void a28(); void a29(); void a30();
+            void GetBlobSize(); void GetBlob(); void GetAllocatedBlob(); void GetUnknown();
+            void SetItem(); void DeleteItem(); void DeleteAllItems(); void SetUINT32();
+            void SetUINT64(); void SetDouble(); void SetGUID(); void SetString(); void SetBlob();
+            void SetUnknown(); void LockStore(); void UnlockStore(); void GetCount();
+            void GetItemByIndex(); void CopyAllItems();
             [PreserveSig] int ActivateObject(ref Guid iid,
                 [MarshalAs(UnmanagedType.IUnknown)] out object obj);
             [PreserveSig] int ShutdownObject();
@@ -93,24 +98,29 @@ namespace Brivaza
         [ComImport, Guid("44ae0fa8-ea31-4109-8d2e-4cae4997c555"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IMFMediaType
         {
-            void a1(); void a2(); void a3(); void a4(); void a5(); void a6(); void a7(); void a8();
-            void a9(); void a10(); void a11(); void a12(); void a13(); void a14(); void a15(); void a16();
-            void a17(); void a18();
+            void GetItem(); void GetItemType(); void CompareItem(); void Compare();
+            void GetUINT32(); void GetUINT64(); void GetDouble(); void GetGUID();
+            void GetStringLength(); void GetString(); void GetAllocatedString(); void GetBlobSize();
+            void GetBlob(); void GetAllocatedBlob(); void GetUnknown(); void SetItem();
+            void DeleteItem(); void DeleteAllItems();
             [PreserveSig] int SetUINT32(ref Guid key, int value);
             [PreserveSig] int SetUINT64(ref Guid key, long value);
-            void a21();
+            void SetDouble();
             [PreserveSig] int SetGUID(ref Guid key, ref Guid value);
         }
 
         [ComImport, Guid("c40a00f2-b93a-4d80-ae8c-5a1c634f58e4"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IMFSample
         {
-            void a1(); void a2(); void a3(); void a4();
+            void GetItem(); void GetItemType(); void CompareItem(); void Compare();
             [PreserveSig] int GetUINT32(ref Guid key, out int value);
-            void a6(); void a7(); void a8(); void a9(); void a10(); void a11(); void a12(); void a13();
-            void a14(); void a15(); void a16(); [PreserveSig] int DeleteItem(ref Guid key); void a18(); void a19(); void a20(); void a21();
-            void a22(); void a23(); void a24(); void a25(); void a26(); void a27(); void a28(); void a29();
-            void a30();
+            void GetUINT64(); void GetDouble(); void GetGUID(); void GetStringLength();
+            void GetString(); void GetAllocatedString(); void GetBlobSize(); void GetBlob();
+            void GetAllocatedBlob(); void GetUnknown(); void SetItem();
+            [PreserveSig] int DeleteItem(ref Guid key);
+            void DeleteAllItems(); void SetUINT32(); void SetUINT64(); void SetDouble();
+            void SetGUID(); void SetString(); void SetBlob(); void SetUnknown(); void LockStore();
+            void UnlockStore(); void GetCount(); void GetItemByIndex(); void CopyAllItems();
             void GetSampleFlags(); void SetSampleFlags();
             void GetSampleTime();
             [PreserveSig] int SetSampleTime(long time);
@@ -149,10 +159,14 @@ namespace Brivaza
         [ComImport, Guid("DF598932-F10C-4E39-BBA2-C308F101DAA3"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         private interface IMFMediaEvent
         {
-            void a1(); void a2(); void a3(); void a4(); void a5(); void a6(); void a7(); void a8();
-            void a9(); void a10(); void a11(); void a12(); void a13(); void a14(); void a15(); void a16();
-            void a17(); void a18(); void a19(); void a20(); void a21(); void a22(); void a23(); void a24();
-            void a25(); void a26(); void a27(); void a28(); void a29(); void a30();
+            void GetItem(); void GetItemType(); void CompareItem(); void Compare();
+            void GetUINT32(); void GetUINT64(); void GetDouble(); void GetGUID();
+            void GetStringLength(); void GetString(); void GetAllocatedString(); void GetBlobSize();
+            void GetBlob(); void GetAllocatedBlob(); void GetUnknown(); void SetItem();
+            void DeleteItem(); void DeleteAllItems(); void SetUINT32(); void SetUINT64();
+            void SetDouble(); void SetGUID(); void SetString(); void SetBlob(); void SetUnknown();
+            void LockStore(); void UnlockStore(); void GetCount(); void GetItemByIndex();
+            void CopyAllItems();
             [PreserveSig] int GetType(out int type);
         }
 
@@ -506,9 +520,9 @@ namespace Brivaza
         public unsafe byte[] Encode(byte* bgra, int stride, bool forceKey, int elapsedMs, out bool key)
         {
             key = false;
-            int lsize = _w * _h * 3 / 2;
+            int nv12Size = _w * _h * 3 / 2;
             IMFMediaBuffer ib;
-            if (MFCreateMemoryBuffer(lsize, out ib) < 0) return null;
+            if (MFCreateMemoryBuffer(nv12Size, out ib) < 0) return null;
             try
             {
                 // The input buffer holds one NV12 picture: a full luma plane and a half-height
@@ -518,7 +532,7 @@ namespace Brivaza
                 if (ib.Lock(out p, out max, out cur) < 0) return null;
                 ToNv12(bgra, stride, (byte*)p, _w, _h);
                 ib.Unlock();
-                ib.SetCurrentLength(lsize);
+                ib.SetCurrentLength(nv12Size);
                 IMFSample inSample;
                 if (MFCreateSample(out inSample) < 0) return null;
                 try
@@ -606,29 +620,28 @@ namespace Brivaza
             byte[] result;
             try
             {
-                IMFMediaBuffer ob2 = _outBuffer;
+                IMFMediaBuffer buffer = _outBuffer;
                 // A sample the encoder owns may be split over several buffers. Converting gives
                 // one run of bytes, and that buffer is released after the copy.
-                if (_ownSamples && sample.ConvertToContiguousBuffer(out ob2) < 0) return null;
+                if (_ownSamples && sample.ConvertToContiguousBuffer(out buffer) < 0) return null;
                 try
                 {
                     IntPtr p;
                     int max, cur;
                     // An empty output, or one that cannot be locked, yields null rather than a
                     // zero-length picture.
-                    if (ob2.Lock(out p, out max, out cur) < 0) return null;
-                    if (cur <= 0) { ob2.Unlock(); return null; }
+                    if (buffer.Lock(out p, out max, out cur) < 0) return null;
+                    if (cur <= 0) { buffer.Unlock(); return null; }
                     result = new byte[cur];
                     Marshal.Copy(p, result, 0, cur);
-                    ob2.Unlock();
+                    buffer.Unlock();
                 }
                 finally
                 {
-                    if (_ownSamples && ob2 != null) Marshal.ReleaseComObject(ob2);
+                    if (_ownSamples && buffer != null) Marshal.ReleaseComObject(buffer);
                 }
-                Guid ck = CleanPoint;
                 int v;
-                key = sample.GetUINT32(ref ck, out v) >= 0 && v != 0;
+                key = sample.GetUINT32(ref clean, out v) >= 0 && v != 0;
             }
             finally { if (_ownSamples) Marshal.ReleaseComObject(sample); }
             // The clean point flag is not relied on alone. A picture that contains a type 5 unit
@@ -720,8 +733,8 @@ namespace Brivaza
                 {
                     int w = shape[0], h = shape[1];
                     Environment.SetEnvironmentVariable("BRIVAZA_H264", which);
-                    var e = H264Encoder.TryCreate(w, h, 30, 6000);
-                    if (e == null) { sb.AppendLine(w + "x" + h + " " + which + ": not available"); continue; }
+                    var enc = TryCreate(w, h, 30, 6000);
+                    if (enc == null) { sb.AppendLine(w + "x" + h + " " + which + ": not available"); continue; }
                     var bmp = new byte[w * h * 4];
                     // The fixed seed gives every run the same noise, so the results can be
                     // compared.
@@ -748,12 +761,12 @@ namespace Brivaza
                                 for (int xx = bx; xx < bx + 200; xx++)
                                     bmp[(yy * w + xx) * 4 + 2] = (byte)rnd.Next(256);
                             bool key;
-                            var a = e.Encode(p, w * 4, n == 0, 33, out key);
+                            var picture = enc.Encode(p, w * 4, n == 0, 33, out key);
                             // A null picture with no Error is a held-back picture and the run
                             // continues. A null picture with Error ends the run.
-                            if (a == null) { if (e.Error != null) break; continue; }
-                            frames++; bytes += a.Length;
-                            if (key) { keys++; if (FindUnit(a, 7) >= 0) headers = true; }
+                            if (picture == null) { if (enc.Error != null) break; continue; }
+                            frames++; bytes += picture.Length;
+                            if (key) { keys++; if (FindUnit(picture, 7) >= 0) headers = true; }
                         }
                     }
                     sw.Stop();
@@ -761,10 +774,10 @@ namespace Brivaza
                     double cpu = (System.Diagnostics.Process.GetCurrentProcess().TotalProcessorTime - cpu0).TotalMilliseconds;
                     sb.AppendLine(string.Format(System.Globalization.CultureInfo.InvariantCulture,
                         "{0}x{1} {2} ({3}): {4} of 60 pictures, {5:0.0} ms each, processor {6:0.0} ms each, {7:0} KB each, key frames {8}, with headers {9}{10}",
-                        w, h, which, e.Name, frames, wall / 60.0, cpu / 60.0,
+                        w, h, which, enc.Name, frames, wall / 60.0, cpu / 60.0,
                         frames == 0 ? 0 : bytes / 1024.0 / frames, keys, headers,
-                        e.Error != null ? ", ERROR " + e.Error : ""));
-                    e.Dispose();
+                        enc.Error != null ? ", ERROR " + enc.Error : ""));
+                    enc.Dispose();
                 }
             }
             Environment.SetEnvironmentVariable("BRIVAZA_H264", null);
