@@ -26,7 +26,7 @@ namespace Brivaza {
         private const int Window = 8;                 // chunks that may be on their way unconfirmed
         public const int MaxImageBytes = 5 * 1024 * 1024;
 
-        private sealed class X {
+        private sealed class Transfer {
             public bool Up;
             public long Size;
             public long Acked;                        // the highest byte the receiving side has confirmed having
@@ -42,7 +42,7 @@ namespace Brivaza {
         private readonly SecureChannel _ch;
         private readonly Action<string> _notice;
         private readonly Action<string[]> _setClipboard;
-        private readonly System.Collections.Generic.Dictionary<int, X> _x = new System.Collections.Generic.Dictionary<int, X>();
+        private readonly Dictionary<int, Transfer> _transfers = new Dictionary<int, Transfer>();
         private int _next = Base;
         private volatile bool _busy;
         private volatile bool _disposed;
@@ -119,11 +119,11 @@ namespace Brivaza {
         }
 
         private async Task<string> Upload(string local, string rel) {
-            var x = new X { Up = true };
+            var x = new Transfer { Up = true };
             int id;
             // Ids are taken under the same lock as the table, so each transfer gets its own id
             // from Base up and the receive paths can tell them apart from other transfers.
-            lock (_x) { id = _next++; _x[id] = x; }
+            lock (_transfers) { id = _next++; _transfers[id] = x; }
             try {
                 using (var fs = new FileStream(local, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 64 * 1024)) {
                     x.Size = fs.Length;
@@ -161,7 +161,7 @@ namespace Brivaza {
                 // The result is the remote side's error text, or null once it has the whole file.
                 return await x.End.Task.ConfigureAwait(false);
             } catch (Exception ex) { _ch.SendJson(Json.Obj("k", "xfer-cancel", "id", id)); return ex.Message; }
-            finally { lock (_x) _x.Remove(id); }
+            finally { lock (_transfers) _transfers.Remove(id); }
         }
 
         // Called when the remote computer's clipboard has files on it: the ones small enough come over,
@@ -187,7 +187,7 @@ namespace Brivaza {
                 var dir = Path.Combine(Root, "in-" + DateTime.UtcNow.Ticks.ToString("x"));
                 Directory.CreateDirectory(dir);
                 _notice("Fetching " + files.Count + (files.Count == 1 ? " file" : " files") + " from the remote clipboard...");
-                var tops = new System.Collections.Generic.List<string>();
+                var tops = new List<string>();
                 foreach (var cf in files) {
                     var rel = Json.Str(cf, "rel", "");
                     var name = Path.GetFileName(Json.Str(cf, "p", ""));
@@ -219,9 +219,9 @@ namespace Brivaza {
         }
 
         private async Task<string> Download(string remotePath, string local) {
-            var x = new X { Stream = new FileStream(local, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024) };
+            var x = new Transfer { Stream = new FileStream(local, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024) };
             int id;
-            lock (_x) { id = _next++; _x[id] = x; }
+            lock (_transfers) { id = _next++; _transfers[id] = x; }
             try {
                 await _ch.SendJson(Json.Obj("k", "down-start", "id", id, "path", remotePath)).ConfigureAwait(false);
                 // A download gets 30 minutes at most in all; after that the other side is told to
@@ -231,7 +231,7 @@ namespace Brivaza {
                 }
                 return x.End.Task.Result;
             } finally {
-                lock (_x) _x.Remove(id);
+                lock (_transfers) _transfers.Remove(id);
                 // The stream is closed only after the id is removed, so a chunk arriving meanwhile
                 // no longer finds it.
                 try { x.Stream.Dispose(); } catch { }
@@ -241,7 +241,7 @@ namespace Brivaza {
         public void OnChunk(byte[] msg) {
             // The id sits big-endian in bytes 1 to 4, the same layout Upload writes.
             var id = (msg[1] << 24) | (msg[2] << 16) | (msg[3] << 8) | msg[4];
-            X x; lock (_x) _x.TryGetValue(id, out x);
+            Transfer x; lock (_transfers) _transfers.TryGetValue(id, out x);
             // Chunks for unknown ids or for uploads are dropped, so a late chunk after the
             // transfer was removed does nothing.
             if (x == null || x.Up) return;
@@ -252,7 +252,7 @@ namespace Brivaza {
         }
 
         public void OnMessage(Dictionary<string, object> d) {
-            X x; lock (_x) _x.TryGetValue(Json.Int(d, "id", 0), out x);
+            Transfer x; lock (_transfers) _transfers.TryGetValue(Json.Int(d, "id", 0), out x);
             if (x == null) return;
             switch (Json.Str(d, "k", "")) {
                 case "up-ready": x.Ready.TrySetResult(d); break;
@@ -271,7 +271,7 @@ namespace Brivaza {
             _disposed = true;
             // Every transfer still running is ended and woken, so no upload stays in its
             // ready or acknowledgement wait after the session has gone.
-            lock (_x) foreach (var x in _x.Values) { x.Ready.TrySetResult(Json.Obj("error", "The session ended")); x.End.TrySetResult("The session ended"); x.Signal.Set(); }
+            lock (_transfers) foreach (var x in _transfers.Values) { x.Ready.TrySetResult(Json.Obj("error", "The session ended")); x.End.TrySetResult("The session ended"); x.Signal.Set(); }
         }
 
         // ---- this computer's clipboard ---------------------------------------------------------------
@@ -285,7 +285,7 @@ namespace Brivaza {
                 if (!ClipAgent.Tell(Json.Obj("files", paths))) Log.Info("clipboard files: could not be put on the person's clipboard");
                 return;
             }
-            var t = new System.Threading.Thread(() => {
+            var t = new Thread(() => {
                 try {
                     var col = new System.Collections.Specialized.StringCollection(); col.AddRange(paths);
                     // Another thing looks at the clipboard the very instant it changes, so "is opening it"
@@ -361,7 +361,7 @@ namespace Brivaza {
                 catch { return null; }
                 return ClipAgent.Tell(Json.Obj("png", Convert.ToBase64String(png))) ? fp : null;
             }
-            var t = new System.Threading.Thread(() => {
+            var t = new Thread(() => {
                 try {
                     using (var ms = new MemoryStream(png))
                     using (var img = Image.FromStream(ms))
@@ -398,7 +398,7 @@ namespace Brivaza {
                 // A null owner opens the clipboard for this thread without a window; it must
                 // always be closed again, which every caller does in finally.
                 if (OpenClipboard(IntPtr.Zero)) return true;
-                System.Threading.Thread.Sleep(30);
+                Thread.Sleep(30);
             }
             return false;
         }
@@ -423,7 +423,7 @@ namespace Brivaza {
                 var h = GetClipboardData(Drop); if (h == IntPtr.Zero) return null;
                 // An index of all ones asks for the number of files instead of a name.
                 var n = DragQueryFile(h, 0xFFFFFFFF, null, 0);
-                var paths = new System.Collections.Generic.List<string>();
+                var paths = new List<string>();
                 for (uint i = 0; i < n; i++) {
                     // 32768 characters is room for the longest extended path Windows allows.
                     var sb = new StringBuilder(32768);

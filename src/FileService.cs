@@ -198,8 +198,8 @@ namespace Brivaza {
                             entries.Add(Json.Obj("n", Path.GetFileName(p), "p", p, "d", true, "s", 0, "m", 0));
                     }
                     // Downloads too (the profile has no Environment.SpecialFolder for it)
-                    string dl = Path.Combine(Home(), "Downloads");
-                    if (Directory.Exists(dl)) entries.Add(Json.Obj("n", "Downloads", "p", dl, "d", true, "s", 0, "m", 0));
+                    string downloads = Path.Combine(Home(), "Downloads");
+                    if (Directory.Exists(downloads)) entries.Add(Json.Obj("n", "Downloads", "p", downloads, "d", true, "s", 0, "m", 0));
                     foreach (DriveInfo drv in DriveInfo.GetDrives()) {
                         string label = drv.Name;
                         // Reading the label of a drive that is not ready can throw. In that case
@@ -255,22 +255,22 @@ namespace Brivaza {
             // If the part is gone, the file has to be sent again from the start
             string resume = Json.Str(d, "resume");
             if (!string.IsNullOrEmpty(resume)) {
-                string final0 = Full(resume);
-                string part0 = final0 + ".brivaza-part";
-                if (!File.Exists(part0)) {
+                string keptFinal = Full(resume);
+                string keptPart = keptFinal + ".brivaza-part";
+                if (!File.Exists(keptPart)) {
                     throw new IOException("Nothing of that file was kept; send it again from the start");
                 }
-                TakeOver(part0);
-                var st = new FileStream(part0, FileMode.Append, FileAccess.Write, FileShare.None, 65536);
+                TakeOver(keptPart);
+                var st = new FileStream(keptPart, FileMode.Append, FileAccess.Write, FileShare.None, 65536);
                 // A part that is longer than the announced size cannot belong to this file, so it
                 // is closed rather than appended to.
                 if (st.Length > Json.Long(d, "size", 0)) { st.Dispose(); throw new IOException("The kept part is larger than the file"); }
                 // Received starts at the part's current length. That length is the offset reported
                 // in up-ready, where the viewer resumes sending.
-                var up0 = new Upload { FinalPath = final0, TempPath = part0, Size = Json.Long(d, "size", 0), Stream = st, Received = st.Length };
-                lock (_uploads) _uploads[id] = up0;
-                Hold(up0);
-                _ch.SendJson(Json.Obj("k", "up-ready", "id", id, "path", final0, "offset", up0.Received));
+                var resumed = new Upload { FinalPath = keptFinal, TempPath = keptPart, Size = Json.Long(d, "size", 0), Stream = st, Received = st.Length };
+                lock (_uploads) _uploads[id] = resumed;
+                Hold(resumed);
+                _ch.SendJson(Json.Obj("k", "up-ready", "id", id, "path", keptFinal, "offset", resumed.Received));
                 return;
             }
 

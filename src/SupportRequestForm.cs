@@ -29,7 +29,7 @@ namespace Brivaza {
 			Icon = icon;
 			BackColor = Theme.Surface;
 			Font = Theme.Ui(9.5f, FontStyle.Regular);
-			AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
+			AutoScaleMode = AutoScaleMode.Dpi;
 			// The layout is written in 96-DPI pixels and scales with the screen's DPI.
 			AutoScaleDimensions = new SizeF(96f, 96f);
 			ClientSize = new Size(460, 400);

@@ -86,8 +86,8 @@ namespace Brivaza
                 }
 
                 string server = settings.Server.TrimEnd('/');
-                var server_uri = new Uri(server);
-                if (server_uri.Scheme != "https" && !server_uri.IsLoopback) return;
+                var serverUri = new Uri(server);
+                if (serverUri.Scheme != "https" && !serverUri.IsLoopback) return;
 
                 // The chosen update channel from settings; anything but beta means stable.
                 string channel = settings.UpdateChannel == "beta" ? "beta" : "stable";
@@ -143,7 +143,7 @@ namespace Brivaza
 
                 if (service) RestartServiceWhenIdle();
             }
-            catch (System.UnauthorizedAccessException)
+            catch (UnauthorizedAccessException)
             {
                 // No right to replace the program file.  Not an error.
             }
