@@ -128,10 +128,10 @@ namespace Brivaza {
                     // in the folder.
                     var inherit = System.Security.AccessControl.InheritanceFlags.ContainerInherit
                                 | System.Security.AccessControl.InheritanceFlags.ObjectInherit;
-                    foreach (var who2 in new[] { who.User,
+                    foreach (var sid in new[] { who.User,
                         new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null),
                         new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid, null) })
-                        acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(who2,
+                        acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(sid,
                             System.Security.AccessControl.FileSystemRights.FullControl, inherit,
                             System.Security.AccessControl.PropagationFlags.None,
                             System.Security.AccessControl.AccessControlType.Allow));
@@ -142,7 +142,7 @@ namespace Brivaza {
         }
 
         // The person's own profile folder, or null.
-        [DllImport("userenv.dll", SetLastError = true, CharSet = CharSet.Unicode)] private static extern bool GetUserProfileDirectory(IntPtr token, System.Text.StringBuilder dir, ref int size);
+        [DllImport("userenv.dll", SetLastError = true, CharSet = CharSet.Unicode)] private static extern bool GetUserProfileDirectory(IntPtr token, StringBuilder dir, ref int size);
         public static string PersonProfile() {
             if (!Needed) return null;
             IntPtr user;
@@ -150,7 +150,7 @@ namespace Brivaza {
             try {
                 // The capacity of 520 characters is passed as the size in and out. Empty or
                 // non-existent results become null.
-                var sb = new System.Text.StringBuilder(520); int n = sb.Capacity;
+                var sb = new StringBuilder(520); int n = sb.Capacity;
                 return GetUserProfileDirectory(user, sb, ref n) && sb.Length > 0 && Directory.Exists(sb.ToString()) ? sb.ToString() : null;
             } catch { return null; } finally { CloseHandle(user); }
         }

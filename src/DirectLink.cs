@@ -33,8 +33,8 @@ namespace Brivaza
 
         // congestion control
         private double _cwnd = 32, _ssthresh = 1024, _srtt = 100, _rttvar = 50;
-        private long _ackSince = -1;
-        private int _sinceAck;
+        private long _ackOwedSince = -1;
+        private int _receivedSinceAck;
 
         // off-by-default loss and cut injection for local tests
         private static int EnvInt(string n) { int v; return int.TryParse(Environment.GetEnvironmentVariable(n), out v) ? v : 0; }
@@ -48,7 +48,8 @@ namespace Brivaza
             _tagOut = tagOut; _tagIn = tagIn;
             // without this, a single ICMP port-unreachable can throw ConnectionReset on an
             // unrelated later recvfrom()
-            try { _udp.IOControl((int)-1744830452, new byte[1], null); } catch { }
+            const int SIO_UDP_CONNRESET = unchecked((int)0x9800000C);
+            try { _udp.IOControl(SIO_UDP_CONNRESET, new byte[1], null); } catch { }
             _udp.SendBufferSize = 1 << 20; _udp.ReceiveBufferSize = 2 << 20;
         }
         public IPEndPoint Peer { get { return _peer; } }
@@ -335,11 +336,11 @@ namespace Brivaza
                             byte[] a; while (_ahead.TryGetValue(_expect, out a)) { _ahead.Remove(_expect); Deliver(a); _expect++; }
                         }
                         else if (seq > _expect && seq - _expect < 8192 && !_ahead.ContainsKey(seq)) _ahead[seq] = pkt;
-                        _sinceAck++; if (_ackSince < 0) _ackSince = Now;
+                        _receivedSinceAck++; if (_ackOwedSince < 0) _ackOwedSince = Now;
                         // An ack goes out after every second packet, or at once if this packet
                         // wasn't delivered in order. That immediate ack lets the sender see the
                         // gap.
-                        if (_sinceAck >= 2 || seq != _expect - 1) SendAck();
+                        if (_receivedSinceAck >= 2 || seq != _expect - 1) SendAck();
                     }
                 }
                 else if (type == TAck && len >= 21)
@@ -363,7 +364,7 @@ namespace Brivaza
             // the ack is 21 bytes, which the receive side checks for.
             for (int i = 0; i < 8; i++) b[4 + i] = (byte)(bits >> (56 - 8 * i));
             Raw(TAck, b, 12, _ackTo);
-            _sinceAck = 0; _ackSince = -1;
+            _receivedSinceAck = 0; _ackOwedSince = -1;
         }
         private IPEndPoint _ackTo;
         private uint _nextSeq, _expect;
@@ -395,7 +396,7 @@ namespace Brivaza
                     else
                     {
                         // no receipt waits more than 10 ms for its ACK
-                        if (_ackSince >= 0 && now - _ackSince >= 10) SendAck();
+                        if (_ackOwedSince >= 0 && now - _ackOwedSince >= 10) SendAck();
                         // retransmit un-SACKed packets past their RTT-derived timeout
                         double rto = Math.Max(100, Math.Min(1000, _srtt + 4 * _rttvar));
                         int rtx = 0;

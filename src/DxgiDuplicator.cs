@@ -66,7 +66,7 @@ namespace Brivaza
         static T Fn<T>(IntPtr obj, int slot) where T : Delegate
         {
             IntPtr vt = Marshal.ReadIntPtr(obj);
-            return (T)(Delegate)Marshal.GetDelegateForFunctionPointer(
+            return (T)Marshal.GetDelegateForFunctionPointer(
                 Marshal.ReadIntPtr(vt, slot * IntPtr.Size), typeof(T));
         }
 
@@ -129,9 +129,9 @@ namespace Brivaza
                     {
                         if (enumOutputs(adapter, oi, out output) < 0) break;
                         Fn<GetDescFn>(output, 7)(output, desc);
-                        // DXGI_OUTPUT_DESC { wchar_t Name[32]; RECT DesktopCoordinates; BOOL AttachedToDesktop; ... }
+                        // DXGI_OUTPUT_DESC { wchar_t DeviceName[32]; RECT DesktopCoordinates; BOOL AttachedToDesktop; ... }
                         int left = Marshal.ReadInt32(desc, 64), top = Marshal.ReadInt32(desc, 68);
-                        // The Name field is 32 UTF-16 chars, which is 64 bytes, so the RECT sits
+                        // The DeviceName field is 32 UTF-16 chars, which is 64 bytes, so the RECT sits
                         // at bytes 64 to 79. Right and bottom are exclusive, like Rectangle.Right
                         // and Rectangle.Bottom.
                         int right = Marshal.ReadInt32(desc, 72), bottom = Marshal.ReadInt32(desc, 76);
@@ -143,8 +143,8 @@ namespace Brivaza
                             right == area.Right && bottom == area.Bottom)
                         {
                             // The device is created on the adapter that owns the matched output.
-                            if (D3D11CreateDevice(adapter, 0 /*HARDWARE*/, IntPtr.Zero, 0,
-                                    IntPtr.Zero, 0, 7 /*SDK version*/, out d._device, out _, out d._context) < 0)
+                            if (D3D11CreateDevice(adapter, 0 /*D3D_DRIVER_TYPE_UNKNOWN*/, IntPtr.Zero, 0,
+                                    IntPtr.Zero, 0, 7 /*D3D11_SDK_VERSION*/, out d._device, out _, out d._context) < 0)
                                 return null;
                             // IDXGIOutput::QueryInterface(IDXGIOutput1) -> DuplicateOutput
                             if (Fn<QueryInterfaceFn>(output, 0)(output, ref IID_Output1, out output1) < 0) return null;
@@ -225,15 +225,15 @@ namespace Brivaza
                 Step = 7;
                 try
                 {
-                    byte* src = (byte*)(void*)(IntPtr)m.Data;
+                    byte* src = (byte*)m.Data;
                     // The caller's dest must hold at least stride * _h bytes, with stride >= _w *
                     // 4.
                     int row = _w * 4;
                     // Contiguous source and destination go as one bulk
                     // copy instead of one copy per row.
-                    if ((long)m.RowPitch == stride) Native.memcpy(dest, src, (UIntPtr)((ulong)stride * (ulong)_h));
+                    if (m.RowPitch == stride) Native.memcpy(dest, src, (UIntPtr)((ulong)stride * (ulong)_h));
                     else for (int y = 0; y < _h; y++)
-                        Native.memcpy(dest + (long)y * stride, src + (long)y * (long)m.RowPitch, (UIntPtr)(uint)row);
+                        Native.memcpy(dest + (long)y * stride, src + (long)y * m.RowPitch, (UIntPtr)(uint)row);
                     Step = 8;
                 }
                 finally { _unmap(_context, _staging, 0); }

@@ -64,7 +64,7 @@ sealed class HelperContext : ApplicationContext
                 var files = Json.Strings(d, "files");
                 if (files is not null && files.Count > 0) _host.BroadcastClipboardFiles(files.ToArray());
                 else if (Json.Str(d, "png") != null)
-                    _host.BroadcastClipboardImage(Convert.FromBase64String(Json.Str(d, "png")!), Json.Str(d, "fp"));
+                    _host.BroadcastClipboardImage(Convert.FromBase64String(Json.Str(d, "png")), Json.Str(d, "fp"));
             }
             catch (Exception ex) { Log.Info("clipboard: " + ex.Message); }
             finally { Interlocked.Exchange(ref _clipAsking, 0); }
@@ -77,7 +77,7 @@ sealed class HelperContext : ApplicationContext
     readonly ClipControl _ui = new();
     sealed class ClipControl : Control
     {
-        public Action? Changed;
+        public Action Changed;
         protected override void WndProc(ref Message m)
         {
             // 0x031D is WM_CLIPBOARDUPDATE; the handler's exceptions are caught here so a
@@ -125,8 +125,8 @@ sealed class HelperContext : ApplicationContext
 
         _link.Changed += () => Ui(Refresh);
         _host.SessionsChanged += () => Ui(Refresh);
-        _host.ChatReceived += (_, from, text) => Ui(() => { EnsureChat(); _chat!.AddLine(from, text); });
-        actions.MessageFromConsole += (from, text) => Ui(() => { EnsureChat(); _chat!.AddLine(from, text); });
+        _host.ChatReceived += (_, from, text) => Ui(() => { EnsureChat(); _chat.AddLine(from, text); });
+        actions.MessageFromConsole += (from, text) => Ui(() => { EnsureChat(); _chat.AddLine(from, text); });
         _host.ClipboardFromViewer += text => Ui(() =>
         {
             // Recorded before SetText so the clipboard notification that our own write causes is
@@ -171,10 +171,10 @@ sealed class HelperContext : ApplicationContext
         var id = _settings.DeviceId ?? "";
         // A nine-character ID is shown in groups of three, e.g. "123456789" becomes "123 456 789";
         // any other length shows no ID at all.
-        var short_ = $"Brivaza{(id.Length == 9 ? $"  ID {id.Substring(0, 3)} {id.Substring(3, 3)} {id.Substring(6)}" : "")}{(live.Count > 0 ? $"  ({live.Count} connected)" : "")}";
+        var tip = $"Brivaza{(id.Length == 9 ? $"  ID {id.Substring(0, 3)} {id.Substring(3, 3)} {id.Substring(6)}" : "")}{(live.Count > 0 ? $"  ({live.Count} connected)" : "")}";
         // NotifyIcon.Text throws for more than 63 characters, so the tooltip is cut rather than
         // risking an exception in Refresh.
-        _tray.Text = short_.Length > 63 ? short_.Substring(0, 63) : short_;     // Windows caps tooltips
+        _tray.Text = tip.Length > 63 ? tip.Substring(0, 63) : tip;     // Windows caps tooltips
 
         if (live.Count > 0)
         {
@@ -199,8 +199,8 @@ sealed class HelperContext : ApplicationContext
         }
     }
 
-    ChatForm? _chat;
-    ConnectedBanner? _banner;
+    ChatForm _chat;
+    ConnectedBanner _banner;
     void EnsureChat()
     {
         // A closed chat form is disposed, so a new one is built; incoming messages open the window
@@ -247,7 +247,7 @@ sealed class ConnectedBanner : Form
         BackColor = Theme.Black;
         ClientSize = new Size(460, 32);
         Font = Theme.Ui(9f);
-        var wa = Screen.PrimaryScreen!.WorkingArea;
+        var wa = Screen.PrimaryScreen.WorkingArea;
         // Centred horizontally at the top of the primary screen's working area, above other
         // windows because TopMost is set.
         Location = new Point(wa.Left + (wa.Width - Width) / 2, wa.Top);
@@ -338,7 +338,7 @@ sealed class ServiceInfoForm : ThemedForm
                   System.Text.RegularExpressions.RegexOptions.IgnoreCase) ? team.Url : "";
             // A URL that passes the pattern but that Uri cannot parse is dropped, so only a
             // parsable address reaches Process.Start.
-            string? host = null; try { host = url.Length > 0 ? new Uri(url).Host : null; } catch { url = ""; }
+            string host = null; try { host = url.Length > 0 ? new Uri(url).Host : null; } catch { url = ""; }
 
             var displayRow = new System.Collections.Generic.List<string>();
             if (team.Phone.Length > 0) displayRow.Add(team.Phone);

@@ -214,7 +214,7 @@ namespace Brivaza
             if (_presentKey != null) Link.Send(Json.Obj("t", "present-stop"));
             _presentKey = null; MeetingCode = null; MeetingTitle = null; MeetingViewers = new string[0]; MeetingError = why;
             // Meeting viewers are disconnected when presenting stops, whatever the reason.
-            foreach (var s in Sessions) if (s.Kind == "meeting") s.Disconnect("the presenter stopped");
+            foreach (var s in Sessions) if (s.Meeting) s.Disconnect("the presenter stopped");
             RaiseMeeting();
         }
 
