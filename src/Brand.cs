@@ -175,12 +175,12 @@ namespace Brivaza
                 {
                     // A team name that cleans down to nothing falls back to the plain form even
                     // with a logo, so the shortcut never gets a bare " Support" name.
-                    bool mine = img != null && Clean(team) != "";
-                    string name = mine ? Clean(team) + " Support" : "Brivaza";
+                    bool branded = img != null && Clean(team) != "";
+                    string name = branded ? Clean(team) + " Support" : "Brivaza";
                     /* A logo can be taken down again: the shortcut has to
                      * be rebuilt then too, with the logo gone, and its old
                      * file removed with it if its name changed. */
-                    string mark = name + "|" + (mine ? logo.GetHashCode().ToString("x") + "." + logo.Length : "");
+                    string mark = name + "|" + (branded ? logo.GetHashCode().ToString("x") + "." + logo.Length : "");
                     string lnk = Path.Combine(dir, name + ".lnk");
                     string prev = File.Exists(MarkPath) ? File.ReadAllText(MarkPath) : "";
                     // Nothing to do only when both the mark matches and the shortcut is still
@@ -194,14 +194,14 @@ namespace Brivaza
                         try { File.Delete(prevLnk); } catch { }
                     // The icon file must exist before the shortcut refers to it; without a logo
                     // the shortcut takes its icon from the program itself.
-                    if (mine) File.WriteAllBytes(IconPath, IconFile(img));
+                    if (branded) File.WriteAllBytes(IconPath, IconFile(img));
                     else try { File.Delete(IconPath); } catch { }
                     dynamic wsh = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
                     dynamic sc = wsh.CreateShortcut(lnk);
                     sc.TargetPath = ServiceControl.InstalledExe;
                     sc.WorkingDirectory = ServiceControl.InstallDir;
-                    sc.Description = mine ? "Remote support by " + Clean(team) : "Remote support";
-                    sc.IconLocation = (mine ? IconPath : ServiceControl.InstalledExe) + ",0";
+                    sc.Description = branded ? "Remote support by " + Clean(team) : "Remote support";
+                    sc.IconLocation = (branded ? IconPath : ServiceControl.InstalledExe) + ",0";
                     sc.Save();
                     // The mark is written only after the shortcut is saved, so a failure on the
                     // way leaves the old mark and the next call tries again.
@@ -209,7 +209,7 @@ namespace Brivaza
                     // Asks the shell to refresh, so the desktop shows the new icon rather than a
                     // cached one.
                     SHChangeNotify(0x08000000, 0, IntPtr.Zero, IntPtr.Zero); /* SHCNE_ASSOCCHANGED */
-                    Log.Info("desktop shortcut: " + name + (mine ? " with the team's logo" : ""));
+                    Log.Info("desktop shortcut: " + name + (branded ? " with the team's logo" : ""));
                 }
             }
             catch (Exception ex) { Log.Info("desktop shortcut: " + ex.Message); }
@@ -271,11 +271,11 @@ namespace Brivaza
             try
             {
                 if (!File.Exists(InfoPath)) return null;
-                string[] l = File.ReadAllText(InfoPath).Split('\n');
+                string[] lines = File.ReadAllText(InfoPath).Split('\n');
                 // Fewer than five lines or an empty name counts as no team at all, rather than a
                 // team with missing fields.
-                if (l.Length < 5 || l[0].Length == 0) return null;
-                var t = new Team { Name = l[0], Text = l[1], Phone = l[2], Email = l[3], Url = l[4] };
+                if (lines.Length < 5 || lines[0].Length == 0) return null;
+                var t = new Team { Name = lines[0], Text = lines[1], Phone = lines[2], Email = lines[3], Url = lines[4] };
                 if (File.Exists(PicturePath))
                     using (var ms = new MemoryStream(File.ReadAllBytes(PicturePath)))
                     using (var img = Image.FromStream(ms))

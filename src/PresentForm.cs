@@ -279,13 +279,13 @@ namespace Brivaza
             {
                 // Both pipes are read to the end before waiting, so a full pipe cannot block the
                 // child while the wait is running.
-                string se = p.StandardError.ReadToEnd(); p.StandardOutput.ReadToEnd();
+                string stderr = p.StandardError.ReadToEnd(); p.StandardOutput.ReadToEnd();
                 // The output is already read by this point, so the 30-second limit mostly guards
                 // against a child that closed its pipes but did not exit.
                 if (!p.WaitForExit(30000)) { try { p.Kill(); } catch { } return "it did not answer"; }
                 if (p.ExitCode == 0) return null;
-                se = (se ?? "").Trim(); int nl = se.IndexOf('\n');
-                return se.Length == 0 ? "error " + p.ExitCode : (nl > 0 ? se.Substring(0, nl).Trim() : se);
+                stderr = (stderr ?? "").Trim(); int nl = stderr.IndexOf('\n');
+                return stderr.Length == 0 ? "error " + p.ExitCode : (nl > 0 ? stderr.Substring(0, nl).Trim() : stderr);
             }
         }
 

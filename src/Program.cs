@@ -41,9 +41,9 @@ namespace Brivaza
                     }
                     k.SetValue("", "URL:" + Brand + " remote session");
                     k.SetValue("URL Protocol", "");
-                    using (var k2 = k.CreateSubKey("DefaultIcon"))
+                    using (var icon = k.CreateSubKey("DefaultIcon"))
                     {
-                        k2.SetValue("", "\"" + Process.GetCurrentProcess().MainModule.FileName + "\",0");
+                        icon.SetValue("", "\"" + Process.GetCurrentProcess().MainModule.FileName + "\",0");
                     }
                 }
             }
@@ -285,14 +285,14 @@ namespace Brivaza
                     cap.SetArea(area);
                     Action<string, bool> one = (label, forceFull) =>
                     {
-                        double grabS = 0, diffS = 0, encS = 0; long bytes = 0; int rects = 0, n = 25, slept = 0;
+                        double grabMs = 0, diffMs = 0, encMs = 0; long bytes = 0; int rects = 0, n = 25, slept = 0;
                         var sw = Stopwatch.StartNew();
                         for (int t = 0; t < n; t++)
                         {
                             if (forceFull) cap.ForceFull();
                             bool gone; var msgs = cap.Capture(out gone);
                             if (msgs == null) continue;
-                            grabS += cap.GrabMs; diffS += cap.DiffMs; encS += cap.EncodeMs; rects += msgs.Count;
+                            grabMs += cap.GrabMs; diffMs += cap.DiffMs; encMs += cap.EncodeMs; rects += msgs.Count;
                             foreach (var m in msgs) bytes += m.Data.Length;
                             if (!forceFull) { Thread.Sleep(30); slept++; }
                         }
@@ -301,7 +301,7 @@ namespace Brivaza
                         // null still count in n, which lowers the averages.
                         var total = sw.Elapsed.TotalMilliseconds - slept * 30;
                         sb.AppendLine(string.Format(CultureInfo.InvariantCulture, "{0}: {1}x{2}  grab {3:0.0} ms  diff {4:0.0} ms  encode {5:0.0} ms  total {6:0.0} ms/frame  {7:0} KB/frame  {8:0.0} rects/frame",
-                            label, area.Width, area.Height, grabS / n, diffS / n, encS / n, total / n, bytes / 1024.0 / n, (double)rects / n));
+                            label, area.Width, area.Height, grabMs / n, diffMs / n, encMs / n, total / n, bytes / 1024.0 / n, (double)rects / n));
                     };
                     one("full frames", true);
                     one("live screen", false);
@@ -359,7 +359,7 @@ namespace Brivaza
             if (passwordArg != null) host.SetFixedPassword(passwordArg);
 
             var actions = new RemoteActions(link, settings);
-            var reporter = new StatusReporter(link);
+            new StatusReporter(link);
             Updater.CleanUp();
             // The callback tells the updater whether sessions are open, so an update is not
             // applied during a session.
@@ -450,7 +450,7 @@ namespace Brivaza
             {
                 if (!created)
                 {
-                    MessageBox.Show("" + Brand + " is already running. Look for its icon near the clock.", Brand);
+                    MessageBox.Show(Brand + " is already running. Look for its icon near the clock.", Brand);
                     return 0;
                 }
                 Application.Run(new MainForm(settings, link, host, actions));

@@ -130,10 +130,10 @@ namespace Brivaza
 
         // The counter goes big-endian into the last 8 bytes of the nonce
         // and, in the clear, in front of the sealed payload.
-        public System.Threading.Tasks.Task<bool> Send(byte[] plain, int count)
+        public Task<bool> Send(byte[] plain, int count)
         {
             byte[] frame = new byte[8 + count + 16];
-            System.Threading.Tasks.Task<bool> r;
+            Task<bool> r;
             lock (_encLock)
             {
                 byte[] nonce = new byte[12];
@@ -151,7 +151,7 @@ namespace Brivaza
             return r;
         }
 
-        public System.Threading.Tasks.Task<bool> SendJson(Dictionary<string, object> msg)
+        public Task<bool> SendJson(Dictionary<string, object> msg)
         {
             byte[] body = System.Text.Encoding.UTF8.GetBytes(Json.Write(msg));
             byte[] plain = new byte[body.Length + 1];
@@ -167,29 +167,29 @@ namespace Brivaza
         // corrupt, and relay delivery and direct delivery look the same
         // from here. The direct path being up is a preference; the relay
         // is what keeps delivery flowing when it isn't there.
-        public async System.Threading.Tasks.Task<byte[]> Receive()
+        public async Task<byte[]> Receive()
         {
             for (;;)
             {
-                byte[] sealed_ = null;
+                byte[] frame = null;
                 Task ready;
                 lock (_held)
                 {
-                    if (_held.TryGetValue(_recvCounter, out sealed_)) _held.Remove(_recvCounter);
+                    if (_held.TryGetValue(_recvCounter, out frame)) _held.Remove(_recvCounter);
                     else if (_wake.Task.IsCompleted) _wake = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                     ready = _wake.Task;
                 }
-                if (sealed_ != null)
+                if (frame != null)
                 {
-                    byte[] nonce2 = new byte[12];
-                    PutCounter(nonce2, 4, _recvCounter);     // the counter the map was keyed on
-                    byte[] outp = new byte[sealed_.Length - 8 - 16];
+                    byte[] nonce = new byte[12];
+                    PutCounter(nonce, 4, _recvCounter);     // the counter the map was keyed on
+                    byte[] plain = new byte[frame.Length - 8 - 16];
                     bool opened;
-                    lock (_decLock) { opened = _dec.Decrypt(nonce2, sealed_, 8, sealed_.Length - 8, outp, 0); }
+                    lock (_decLock) { opened = _dec.Decrypt(nonce, frame, 8, frame.Length - 8, plain, 0); }
                     if (!opened) { Log.Error("channel: authentication failed"); return null; }
                     lock (_held) { _recvCounter++; }
-                    BytesReceived += sealed_.Length;
-                    return outp;
+                    BytesReceived += frame.Length;
+                    return plain;
                 }
                 if (_relayRead == null) _relayRead = _sock.Receive();     // read completions are never cancelled against each other
                 Task first = await Task.WhenAny(_relayRead, ready).ConfigureAwait(false);

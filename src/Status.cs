@@ -168,8 +168,7 @@ namespace Brivaza {
 		// true = the firewall is disabled on any currently active profile
 		// (domain 1, private 2, public 4).
 		public static bool? FirewallOff() {
-			var mgr = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true));
-			dynamic policy = mgr;
+			dynamic policy = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2", true));
 			// CurrentProfileTypes is a bitmask, so several profiles can be active at once and each
 			// is checked.
 			int profiles = (int)policy.CurrentProfileTypes;

@@ -16,7 +16,7 @@ namespace Brivaza {
     /// Password is handed back as typed; an empty string is a valid result and means no access
     /// password.
     /// </summary>
-    readonly TextBox _pw, _pw2;
+    readonly TextBox _pw, _repeat;
     public string Password { get { return _pw.Text; } }
     public UnattendedSetupForm(Icon icon) {
       Text = "Brivaza - unattended access";
@@ -36,13 +36,13 @@ namespace Brivaza {
         UseSystemPasswordChar = true, BorderStyle = BorderStyle.FixedSingle };
       Controls.Add(new Label { Text = "Repeat password", ForeColor = Theme.Muted,
         Location = new Point(22, 166), AutoSize = true });
-      _pw2 = new TextBox { Location = new Point(22, 186), Size = new Size(396, 26),
+      _repeat = new TextBox { Location = new Point(22, 186), Size = new Size(396, 26),
         UseSystemPasswordChar = true, BorderStyle = BorderStyle.FixedSingle };
       var note = new Label { Text = "Leave both empty if this computer is managed from a team console only.",
         ForeColor = Theme.Muted, Location = new Point(22, 216), Size = new Size(400, 20) };
       var ok = Theme.PrimaryButton("Install"); ok.SetBounds(212, 244, 100, 34);
       var cancel = Theme.QuietButton("Cancel"); cancel.SetBounds(320, 244, 100, 34);
-      Controls.AddRange(new Control[] { _pw, _pw2, note, ok, cancel });
+      Controls.AddRange(new Control[] { _pw, _repeat, note, ok, cancel });
       // Enter and Escape go through the same handlers, so Enter cannot skip the password checks.
       AcceptButton = ok; CancelButton = cancel;
       // Setting DialogResult on a modal dialog closes it and returns that result from ShowDialog.
@@ -50,7 +50,7 @@ namespace Brivaza {
       ok.Click += (s, e) => {
         // The match check runs first, so one empty box and one filled box report a mismatch, not a
         // length problem.
-        if (_pw.Text != _pw2.Text) { note.Text = "The two passwords are different."; note.ForeColor = Theme.Bad; return; }
+        if (_pw.Text != _repeat.Text) { note.Text = "The two passwords are different."; note.ForeColor = Theme.Bad; return; }
         // Zero length is let through on purpose: two empty boxes give OK with no password.
         // Otherwise 7 characters are refused and 8 are accepted.
         if (_pw.Text.Length > 0 && _pw.Text.Length < 8) { note.Text = "Use at least 8 characters."; note.ForeColor = Theme.Bad; return; }
@@ -126,7 +126,7 @@ namespace Brivaza {
       Location = new Point(wa.Right - Width - 20, wa.Bottom - Height - 20);
       MinimumSize = new Size(300, 300);
 
-      var log = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 14, 8, 8), BackColor = Theme.Surface };
+      var logPanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(16, 14, 8, 8), BackColor = Theme.Surface };
       _log = new RichTextBox {
         Dock = DockStyle.Fill, ReadOnly = true, BorderStyle = BorderStyle.None,
         BackColor = Theme.Surface, DetectUrls = true, ScrollBars = RichTextBoxScrollBars.Vertical };
@@ -140,7 +140,7 @@ namespace Brivaza {
                 else Process.Start(e.LinkText); } catch { }
         }
       };
-      log.Controls.Add(_log);
+      logPanel.Controls.Add(_log);
       var bar = new Panel { Size = new Size(360, 58), Dock = DockStyle.Bottom, BackColor = Theme.Page };
       bar.Paint += (s, e) => { using (var p = new Pen(Theme.Line)) e.Graphics.DrawLine(p, 0, 0, bar.Width, 0); };
       var card = new Card { Plain = true, Location = new Point(12, 11), Size = new Size(252, 36),
@@ -151,12 +151,12 @@ namespace Brivaza {
         Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top };
       card.Controls.Add(input);
       card.Click += (s, e) => input.Focus();
-      var send_ = Theme.PrimaryButton("Send");
-      send_.SetBounds(272, 11, 76, 36);
-      send_.Anchor = AnchorStyles.Right | AnchorStyles.Top;
-      bar.Controls.Add(card); bar.Controls.Add(send_);
+      var sendButton = Theme.PrimaryButton("Send");
+      sendButton.SetBounds(272, 11, 76, 36);
+      sendButton.Anchor = AnchorStyles.Right | AnchorStyles.Top;
+      bar.Controls.Add(card); bar.Controls.Add(sendButton);
 
-      Controls.Add(log); Controls.Add(bar);
+      Controls.Add(logPanel); Controls.Add(bar);
 
       Action submit = () => {
         string t = input.Text.Trim();
@@ -169,7 +169,7 @@ namespace Brivaza {
         send(t);
         input.Focus();
       };
-      send_.Click += (s, e) => submit();
+      sendButton.Click += (s, e) => submit();
       // SuppressKeyPress keeps the Return key from reaching the text box after it has submitted
       // the message.
       input.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; submit(); } };

@@ -11,8 +11,7 @@ namespace Brivaza
     {
         private static dynamic Create(string progId)
         {
-            Type T = Type.GetTypeFromProgID(progId, true);
-            return Activator.CreateInstance(T);
+            return Activator.CreateInstance(Type.GetTypeFromProgID(progId, true));
         }
 
         private static bool RebootPending()
@@ -123,8 +122,8 @@ namespace Brivaza
                     // Every other code, including still in progress, is reported as failed.
                     int code = (int)done.GetUpdateResult(k).ResultCode;
                     dynamic u = ready.Item(k);
-                    string where = code == 2 ? "installed" : (code == 3 ? "installed with errors" : (code == 5 ? "stopped" : "failed"));
-                    results.Add(Json.Obj("id", (string)u.Identity.UpdateID, "title", (string)u.Title, "result", where));
+                    string outcome = code == 2 ? "installed" : (code == 3 ? "installed with errors" : (code == 5 ? "stopped" : "failed"));
+                    results.Add(Json.Obj("id", (string)u.Identity.UpdateID, "title", (string)u.Title, "result", outcome));
                 }
             }
             // The flag from this install is combined with the machine's own flag, so a restart
