@@ -2,9 +2,7 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
 using System.Text;
-using System.Windows.Forms;
 
 namespace Brivaza
 {

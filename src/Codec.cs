@@ -1,5 +1,3 @@
-using System.Drawing.Imaging;
-
 namespace Brivaza
 {
     /// <summary>A monitor: its id, bounds, whether it is the primary one, and its name.</summary>

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 
 namespace Brivaza {
     // File manager + transfers, all inside the already-authenticated encrypted channel.

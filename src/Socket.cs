@@ -1,15 +1,9 @@
 using System;
-using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
 using System.Net.WebSockets;
-using System.Security.AccessControl;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 namespace Brivaza {
   // A websocket wrapper: one fully-read message at a time, sends serialized,

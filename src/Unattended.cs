@@ -1,11 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Security.Principal;
-using System.ServiceProcess;
 using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace Brivaza {
   // Unattended access: Brivaza starts with Windows so this computer can be
