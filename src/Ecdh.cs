@@ -18,7 +18,7 @@ namespace Brivaza
         }
 
         // The shared secret with the other side's public key.
-        public byte[] DeriveS(byte[] peerPub)
+        public byte[] DeriveSecret(byte[] peerPub)
         {
             byte[] s = new byte[X25519.PointSize];
             if (!X25519.CalculateAgreement(_priv, 0, peerPub, 0, s, 0))

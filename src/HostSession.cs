@@ -67,7 +67,7 @@ namespace Brivaza
                 await _sock.SendJson(Json.Obj("t", "hello", "pub", Convert.ToBase64String(dh.PublicKey), "nonce", Convert.ToBase64String(nonce),
                     "name", string.IsNullOrEmpty(_settings.DisplayName) ? Environment.MachineName : _settings.DisplayName,
                     "auth", mode, "salt", _settings.Salt, "iter", HostManager.Iterations, "totp", !string.IsNullOrEmpty(_settings.TotpSecret))).ConfigureAwait(false);
-                keys = SessionKeys.Derive(dh.DeriveS(viewerPub), viewerPub, dh.PublicKey, viewerNonce, nonce);
+                keys = SessionKeys.Derive(dh.DeriveSecret(viewerPub), viewerPub, dh.PublicKey, viewerNonce, nonce);
             }
             _ch = new SecureChannel(_sock);
             _ch.SetKeys(keys.DeviceToViewer, keys.ViewerToDevice);

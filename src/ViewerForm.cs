@@ -555,7 +555,7 @@ namespace Brivaza
 
                 byte[] devicePub = Convert.FromBase64String(Json.Str(_hello, "pub"));
                 byte[] deviceNonce = Convert.FromBase64String(Json.Str(_hello, "nonce"));
-                var keys = SessionKeys.Derive(dh.DeriveS(devicePub), pub, devicePub, nonce, deviceNonce);
+                var keys = SessionKeys.Derive(dh.DeriveSecret(devicePub), pub, devicePub, nonce, deviceNonce);
                 _transcript = keys.Transcript;
                 _ch.SetKeys(keys.ViewerToDevice, keys.DeviceToViewer);
             }

@@ -30,7 +30,7 @@ namespace Brivaza.Tests
                 var m = sock.Receive().Result;
                 v.Hello = Json.Parse(m.AsText());
                 byte[] devicePub = Convert.FromBase64String(Json.Str(v.Hello, "pub"));
-                var keys = SessionKeys.Derive(dh.DeriveS(devicePub), dh.PublicKey, devicePub, nonce, Convert.FromBase64String(Json.Str(v.Hello, "nonce")));
+                var keys = SessionKeys.Derive(dh.DeriveSecret(devicePub), dh.PublicKey, devicePub, nonce, Convert.FromBase64String(Json.Str(v.Hello, "nonce")));
                 v._transcript = keys.Transcript;
                 v.Channel.SetKeys(keys.ViewerToDevice, keys.DeviceToViewer);
             }
