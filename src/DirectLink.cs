@@ -432,6 +432,13 @@ namespace Brivaza
             try { _udp.Close(); } catch { }
             return spill;
         }
+        // Ends the path now as a failure does: what it still holds goes to Failed, for the relay.
+        public void Stop()
+        {
+            List<byte[]> spill = null;
+            lock (_lock) { if (!_dead) spill = Kill(); }
+            if (spill != null) { var f = Failed; if (f != null) f(spill); }
+        }
         public void Dispose()
         {
             // The quiet kill neither logs nor raises Failed, so messages still unacknowledged at

@@ -230,8 +230,10 @@ namespace Brivaza
         public void Disconnect(string reason)
         {
             var ch = _ch;
+            var link = _direct;
             Task.Run(async () =>
             {
+                if (link != null) link.Stop();      // what the direct path holds, then the bye, go over the relay before it closes
                 try { if (ch != null && Authenticated) await ch.SendJson(Json.Obj("k", "bye", "reason", reason)).ConfigureAwait(false); }
                 catch { }
                 var s = _sock; if (s != null) s.Close();

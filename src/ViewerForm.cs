@@ -240,6 +240,7 @@ namespace Brivaza
                 {
                     if (_authenticated) ch.SendJson(Json.Obj("k", "bye"));
                     Task.Run(async () => await ch.Raw.CloseGracefully());
+                    var link = _directLink; if (link != null) link.Dispose();      // at once: its thread would keep the process waiting in ReceiveFrom
                 }
             };
 
@@ -471,7 +472,6 @@ namespace Brivaza
                     attempt++;
                     int n = attempt;
                     Teardown();
-                    try { var c = _ch; if (c != null) c.Dispose(); } catch { }
                     Ui(delegate { Gate("Connection lost", "Trying to reconnect (attempt " + n + "). Close this window to stop.", "busy"); });
                     await Task.Delay(3000);
                     if (_closing) return;
@@ -503,6 +503,7 @@ namespace Brivaza
                 if (_tunnelClient != null) { _tunnelClient.Dispose(); _tunnelClient = null; }
                 if (_revHost != null) { _revHost.Dispose(); _revHost = null; }     // it writes to this connection's channel
             });
+            try { var c = _ch; if (c != null) c.Dispose(); } catch { }
         }
 
         private Dictionary<string, object> PostJson(string url, Dictionary<string, object> body)
